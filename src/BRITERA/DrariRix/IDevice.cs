@@ -1,0 +1,7 @@
+namespace DrariRix
+{
+    public interface IDevice
+    {
+        string GetIdentifier();
+    }
+}

@@ -1,0 +1,7 @@
+namespace DrariRix.Services
+{
+    public interface IDismissKeyboard
+    {
+        void Dismiss();
+    }
+}

@@ -1,0 +1,7 @@
+namespace DrariRix.Services
+{
+    public interface IUserInterface
+    {
+        void SetStatusBarVisibility(bool visibility);
+    }
+}

@@ -1,0 +1,155 @@
+using System;
+using System.Linq;
+using DrariRix.Helpers;
+using DrariRix.Models;
+using DrariRix.Services;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using System.IO;
+using ImageCircle.Forms.Plugin.Abstractions;
+using DrariRix.Statics;
+
+namespace DrariRix.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ChildSelectView : StackLayout
+    {
+        public delegate void ChildSelectedHandler(int selectedIndex);
+        public event ChildSelectedHandler ChildSelected;
+        Profile profile;
+        public ChildSelectView()
+        {
+            InitializeComponent();
+            SizeChanged += Handle_SizeChanged;
+        }
+
+        void Handle_SizeChanged(object sender, EventArgs e)
+        {
+            Children.Clear();
+            GenerateItems();
+        }
+
+        /// <summary>
+        /// Generates the items.
+        /// </summary>
+        private void GenerateItems()
+        {
+            profile = Helpers.Helpers.GetProfile();
+            for (int i = 0; i < profile.Child.Count; i++)
+            {
+                Child c = profile.Child.ElementAt(i);
+                ImageSource source = ImageSource.FromStream(() => { return new System.IO.MemoryStream(DependencyService.Get<IFileManager>(DependencyFetchTarget.GlobalInstance).LoadBytesFromFile("s" + c.Image)); });
+                Grid s = new Grid()
+                {
+                    BackgroundColor = Color.Transparent,
+
+                    Margin = new Thickness(0, 0, 0, 2)
+                };
+                CB btn = new CB()
+                {
+                    BackgroundColor = Color.Transparent,
+                    Text = string.Empty,
+                    TextColor = Color.Transparent,
+                    HorizontalOptions = LayoutOptions.Fill,
+                    VerticalOptions = LayoutOptions.Fill,
+                    Tag = c,
+                    SelectedIndex = i,
+                    BorderColor = Color.Transparent,
+                    BorderWidth = 0,
+                    CornerRadius = (int)(Height * 0.5)
+                };
+                btn.Clicked += Btn_Clicked;
+                Frame SelectFrame = new Frame()
+                {
+                    MinimumWidthRequest = Height,
+                    MinimumHeightRequest = Height,
+                    WidthRequest = Height,
+                    HeightRequest = Height,
+                    CornerRadius = (float)(Height * 0.5),
+                    BackgroundColor = Palette.CustomGray,
+                    HasShadow = true,
+                    BorderColor = Color.Transparent,
+                    Padding = new Thickness(0, 0, 0, 0)
+                };
+
+                if (source == null || c.Image.ToLower().Contains("user") || c.Image.ToLower().Contains("avatar"))
+                {
+                    Label l = new Label
+                    {
+                        FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
+                        FontAttributes = FontAttributes.Bold,
+                        TextColor = Color.White,
+                        HorizontalOptions = LayoutOptions.Fill,
+                        VerticalOptions = LayoutOptions.Fill,
+                        VerticalTextAlignment = TextAlignment.Center,
+                        HorizontalTextAlignment = TextAlignment.Center
+
+                    };
+                    if (string.IsNullOrEmpty(c.Name) || string.IsNullOrWhiteSpace(c.Name))
+                    {
+                        l.Text = "N/A";
+                    }
+                    else
+                    {
+                        string name = c?.Name?.TrimStart()?.TrimEnd()?.Trim();
+                        string firstName = string.Empty;
+                        string secondName = string.Empty;
+                        string[] splitName = name?.Split(' ');
+
+                        if (splitName?.Length > 0)
+                        {
+                            firstName = splitName.ElementAt(0);
+                        }
+
+                        if (splitName?.Length > 1)
+                        {
+                            secondName = splitName.ElementAt(1);
+                        }
+
+                        var first = firstName?.Length > 0 ? firstName.Substring(0, 1)?.ToUpper() : string.Empty;
+                        var second = secondName?.Length > 0 ? secondName.Substring(0, 1)?.ToUpper() : string.Empty;
+                        if (string.IsNullOrEmpty(first) && string.IsNullOrEmpty(second))
+                        {
+                            l.Text = "N/A";
+                        }
+                        else
+                        {
+                            l.Text = $"{first}{second}";
+                        }
+                    }
+                    SelectFrame.Content = l;
+                }
+                else
+                {
+                    CircleImage img = new CircleImage()
+                    {
+                        MinimumWidthRequest = Height,
+                        MinimumHeightRequest = Height,
+                        HeightRequest = Height,
+                        WidthRequest = Height,
+                        Aspect = Aspect.AspectFill,
+                        Source = source,
+                    };
+                    SelectFrame.BackgroundColor = Color.Transparent;
+                    SelectFrame.Content = img;
+                }
+
+                s.Children.Add(SelectFrame);
+                s.Children.Add(btn);
+                Children.Add(s);
+            }
+        }
+
+        void Btn_Clicked(object sender, EventArgs e)
+        {
+            CB btn = sender as CB;
+            ChildSelected(btn.SelectedIndex);
+        }
+    }
+
+    class CB : Button
+    {
+        public Child Tag { get; set; }
+        public int SelectedIndex { get; set; }
+    }
+}

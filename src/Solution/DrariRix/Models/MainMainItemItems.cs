@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace DrariRix.Models
+{
+    public class MainMenuItem : Item
+    {
+        public ImageSource Icon { get; set; }
+    }
+}

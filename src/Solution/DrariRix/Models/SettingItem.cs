@@ -1,0 +1,8 @@
+using System;
+namespace DrariRix.Models
+{
+    public class SettingItem : Item
+    {
+        public string Type { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace DrariRix.Views
+{
+    public class ExtendedEntry:Entry
+    {
+
+    }
+}
