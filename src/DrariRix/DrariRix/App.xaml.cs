@@ -24,6 +24,7 @@ using DrariRix.Helpers;
 using DrariRix.Models;
 using DrariRix.Pages.MainMenu;
 using DrariRix.Pages.SignUp;
+using DrariRix.Pages.Welcome;
 using DrariRix.Resources.Languages;
 using DrariRix.Services;
 using DrariRix.Statics;
@@ -158,7 +159,7 @@ namespace DrariRix
             IsAutoLogin = false;
             return IKVStorage.Load("login").ToLower().Equals("yes")
                                 ? new MainMenuPage()
-                                : (Page)new SignUpPage();
+                                : (Page)new WelcomePage();
 
         }
         private void InitializeLocalization(Page page)

@@ -2,7 +2,6 @@ using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using DrariRix.Helpers;
 using DrariRix.Models;
-using DrariRix.Pages.TransportScreen;
 using DrariRix.Services;
 using System;
 using System.IO;
@@ -15,7 +14,7 @@ namespace DrariRix.Pages.Dashboard
 {
     public partial class DashboardPage : ContentPage
     {
-        private async void InfoBtn_Clicked(object sender, EventArgs e)
+        private async void LoadChild()
         {
             try
             {
@@ -53,16 +52,6 @@ namespace DrariRix.Pages.Dashboard
             catch {
 
             }
-        }
-
-        private async void LoadMap()
-        {
-            try
-            {
-                if (busData?.FleetInfo?.Count > 0 && Helpers.Helpers.IsLocationAvailable((busData?.FleetInfo?.ElementAt(0)?.Latitude + "," + busData?.FleetInfo?.ElementAt(0)?.Longitude)))
-                    await Map.MoveCamera(CameraUpdateFactory.NewPositionZoom(new Position(double.Parse(busData?.FleetInfo?.ElementAt(0)?.Latitude), double.Parse(busData?.FleetInfo?.ElementAt(0)?.Longitude)), 16));
-            }
-            catch { }
         }
     }
 }

@@ -24,7 +24,7 @@ namespace DrariRix.Pages.Maps
     {
         string Location;
         Models.SignUp UserData;
-        Profile ParentProfile;
+        Models.Profile ParentProfile;
         double Latitude;
         double Longitude;
 

@@ -19,7 +19,7 @@ namespace DrariRix.Pages.Notifications
     public partial class NotificationPage : ContentPage
     {
         private Models.Notifications NotificationsData;
-        private readonly Profile ParentProfile;
+        private readonly Models.Profile ParentProfile;
         private bool IsLoading;
         ObservableCollection<GroupedNotificationModel> GroupedNotifications { get; set; }
 

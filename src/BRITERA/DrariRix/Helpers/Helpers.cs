@@ -322,7 +322,7 @@ namespace DrariRix.Helpers
         }
 
         //Toast notification method
-        public static void ShowToast(string message, Color background, Color textColor, int duration)
+        public static void ShowToast(string message, Color background, Color textColor, int duration = 2)
         {
             var configuration = new ToastConfig(message);
 

@@ -1,7 +1,9 @@
+using Xamarin.Forms;
+
 namespace DrariRix.Services
 {
     public interface IUserInterface
     {
-        void SetStatusBarVisibility(bool visibility);
+        void SetStatusBar(Color color, bool visibility);
     }
 }

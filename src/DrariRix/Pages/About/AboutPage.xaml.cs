@@ -12,7 +12,6 @@ using Plugin.Permissions.Abstractions;
 using Newtonsoft.Json;
 using Acr.UserDialogs;
 using DrariRix.Models;
-using DrariRix.ControlTemplates;
 using DrariRix.Services;
 using DrariRix.Statics;
 using DrariRix.Helpers;
@@ -22,7 +21,7 @@ namespace DrariRix.Pages.About
 {
     public partial class AboutPage : ContentPage
 	{
-		private readonly Profile profile;
+		private readonly Models.Profile profile;
         private ObservableCollection<GroupedAboutModel> GroupedData { get; set; }
         private ObservableCollection<ListViewItem> ContactItems { get; set; }
         private List<Gallery> GalleryImages;
@@ -307,7 +306,7 @@ namespace DrariRix.Pages.About
             }
             catch (Exception exception)
             {
-                DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "Unable to perform this action due to wrong or missing data.", "OK");
+                DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "Unable to perform this action due to wrong or missing data.", "OK");
                 Crashes.TrackError(exception, Helpers.Helpers.GetCrashInfoDictionary("LocateView_ItemSelected()", "Trying to open ambiguous link.", exception.Message, nameof(AboutPage)));
             }
         }

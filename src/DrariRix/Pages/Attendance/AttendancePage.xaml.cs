@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lottie.Forms;
 using Newtonsoft.Json;
-using DrariRix.Localize;
 using DrariRix.Models;
 using DrariRix.Statics;
-using DrariRix.Utils;
 using DrariRix.ViewModels;
 using Syncfusion.SfChart.XForms;
 using Xamarin.Forms;
@@ -17,58 +14,6 @@ namespace DrariRix.Pages.Attendance
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class AttendancePage : ContentPage
 	{
-        public AttendancePage()
-		{
-			InitializeComponent();
-
-            Setup();
-        }
-
-        #region INITIALIZATION
-
-        void Setup()
-        {
-            if (Device.RuntimePlatform.Equals(Device.iOS))
-                ToolbarItems[0].IconImageSource = Application.Current.Resources["HistoryIcon"] as FontImageSource;
-            else
-                ToolbarItems[0].IconImageSource = Application.Current.Resources["HistoryIcon"] as FontImageSource;
-            AttendanceOverviewView.Content = ChildSelectView;
-
-            TotalCount = 1;
-            AbsentCount = 1;
-            PresentCount = 0;
-            AttendanceHistoryView.ItemsSource = AttendanceList;
-
-            Welcome.Text = Language.Welcome;
-            Date.Text = DateTime.Today.ToString("dd/MM/yyyy");
-            Title = LanguageManager.Instance.GetTextValue(AppResources.Attendance);
-            ToolbarItems[0].Text = LanguageManager.Instance.GetTextValue(AppResources.History);
-            HTSMissedBus.Text = LanguageManager.Instance.GetTextValue(AppResources.MissedBusHTS);
-            HTSUsedBus.Text = LanguageManager.Instance.GetTextValue(AppResources.UsedBusHTS);
-            STHMissedBus.Text = LanguageManager.Instance.GetTextValue(AppResources.MissedBusSTH);
-            STHUsedBus.Text = LanguageManager.Instance.GetTextValue(AppResources.UsedBusSTH);
-            StudentId.Text = LanguageManager.Instance.GetTextValue(AppResources.StudentId, " " + ApplicationConstants.NoDataAvailableLabel);
-            StudentClass.Text = LanguageManager.Instance.GetTextValue(AppResources.CurrentClass, " " + ApplicationConstants.NoDataAvailableLabel);
-            StudentSchool.Text = LanguageManager.Instance.GetTextValue(AppResources.Schooll, " " + ApplicationConstants.NoDataAvailableLabel);
-
-            GetAttendanceStatics();
-            if (StudentInfo != null)
-            {
-                StudentName.Text = StudentInfo.Name;
-                StudentSchool.Text = $"{LanguageManager.Instance.GetTextValue(AppResources.Schooll)} {StudentInfo.Class.School.Name}";
-                StudentClass.Text = $"{LanguageManager.Instance.GetTextValue(AppResources.CurrentClass)} {StudentInfo.Class.Name}";
-                StudentId.Text = $"{LanguageManager.Instance.GetTextValue(AppResources.StudentId)} {StudentInfo.Id}";
-                if (!string.IsNullOrEmpty(StudentInfo.ProfilePictureExtension) && StudentInfo.ProfilePictureExtension != "null" && StudentInfo.ProfilePictureExtension != ApplicationConstants.NoDataAvailableLabel)
-                    StudentPhoto.Source = $@"{Config.BaseImageURL}{StudentInfo.Id}_pro.{StudentInfo.ProfilePictureExtension}";
-                else
-                    StudentPhoto.Source = Config.DefaultProfilePictureURL;
-            }
-
-            ChildSelectView.Source = StudentList;
-        }
-
-        #endregion
-
         #region LAYOUT
 
         AttendancePage AttendancePg;
@@ -223,7 +168,7 @@ namespace DrariRix.Pages.Attendance
                 GroupDisplayBinding = new Binding("Date"),
                 IsVisible = false,
                 Header = historyHeader,
-                ItemTemplate = new DataTemplate(LoadDataTemplate),
+                ItemTemplate = CreateDetailRowTemplate(),
                 Footer = new Label()
             };
             AttendanceHistoryView.ItemTapped += Handle_ItemTapped;
@@ -455,35 +400,6 @@ namespace DrariRix.Pages.Attendance
         ImageSource AssetImage(string source)
         {
             return (ImageSource)new DrariRix.Extensions.ImageExtension { Source = source }.ProvideValue(null);
-        }
-
-        #endregion
-
-        #region SELECTOR METHODS
-
-        ListSelectModel tapped;
-
-        void Handle_ItemTapped(object sender, Xamarin.Forms.ItemTappedEventArgs e)
-        {
-            // don't do anything if we just de-selected the row
-            if (e.Item == null || (ListSelectModel)e.Item == tapped)
-                return;
-
-            tapped = (ListSelectModel)e.Item;
-
-            if (Device.RuntimePlatform == Device.iOS)
-                AttendanceHistoryView.SelectedItem = null;
-            Navigation.PushAsync(new AttendancePageContent(tapped));
-        }
-
-        void History_Clicked(object sender, System.EventArgs e)
-        {
-            FlipToHistory();
-        }
-
-        void Handle_Clicked(object sender, System.EventArgs e)
-        {
-            FlipToOverview();
         }
 
         #endregion

@@ -20,12 +20,12 @@ namespace DrariRix.Pages.Settings
 	public partial class SettingsPage : ContentPage
 	{
 		ObservableCollection<SettingItem> SettingItems;
-		List<About> Privacies;
+		List<Models.About> Privacies;
 		readonly Models.Profile Profile;
 		public SettingsPage ()
 		{
 			InitializeComponent();
-			Privacies = new List<About>();
+			Privacies = new List<Models.About>();
 			SettingsView.ItemSelected += SettingsView_ItemSelected;
 			Profile = Helpers.Helpers.GetProfile();
 			GetPrivacyContentFromCache();
@@ -67,7 +67,7 @@ namespace DrariRix.Pages.Settings
 			} 
 			catch
 			{
-				Privacies = new List<About>();
+				Privacies = new List<Models.About>();
 				ShowData();
 			}
 		}
@@ -140,7 +140,7 @@ namespace DrariRix.Pages.Settings
 							return;
 						}
 						IKVStorage.Save("privacy_content", json);
-						Privacies = priv.Privacies ?? new List<About>();
+						Privacies = priv.Privacies ?? new List<Models.About>();
 						ShowData();
 					}
 					catch (Exception ex)

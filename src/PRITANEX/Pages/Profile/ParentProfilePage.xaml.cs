@@ -198,7 +198,7 @@ namespace DrariRix.Pages.Profile
                     }
                 };
 
-                var user = JsonConvert.DeserializeObject<SignUp>(IKVStorage.Load("user"));
+                var user = JsonConvert.DeserializeObject<Models.SignUp>(IKVStorage.Load("user"));
                 var uri = $"{Constant.ServiceURL}parent_profile_update";
                 var paramss = new Dictionary<string, string>
                     {

@@ -16,14 +16,14 @@ namespace DrariRix.Pages.Settings
 {
     public partial class NotificationSettingsPage : ContentPage
     {
-        readonly SignUp UserData;
-        readonly Profile profile;
+        readonly Models.SignUp UserData;
+        readonly Models.Profile profile;
 
         public NotificationSettingsPage()
         {
             Analytics.TrackEvent("Settings Page Loaded.");
             InitializeComponent();
-            UserData = JsonConvert.DeserializeObject<SignUp>(IKVStorage.Load("user"));
+            UserData = JsonConvert.DeserializeObject<Models.SignUp>(IKVStorage.Load("user"));
             profile = Helpers.Helpers.GetProfile();
             if(UserData != null)
             {

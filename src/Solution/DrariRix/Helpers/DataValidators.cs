@@ -31,12 +31,12 @@ namespace DrariRix.Helpers
             return IsValid(digits) && Regex.IsMatch(digits, DigitsPattern);
         }
 
-        public static string GetValidString(string str)
+        public static string GetValidString(this string str)
         {
             return IsValid(str) ? str : "Not Available";
         }
 
-        public static bool IsValid(string str)
+        public static bool IsValid(this string str)
         {
             return !string.IsNullOrEmpty(str) && !string.IsNullOrWhiteSpace(str);
         }

@@ -6,14 +6,9 @@ using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using OliveTree.Transitions;
 using Plugin.DeviceInfo;
-using DrariRix.Controls;
 using DrariRix.Helpers;
 using DrariRix.Models;
-using DrariRix.Models.Messages;
-using DrariRix.Pages.Content;
-using DrariRix.Pages.Menu;
 using DrariRix.Pages.Settings;
-using DrariRix.Resources.i18n;
 using DrariRix.Services;
 using DrariRix.Statics;
 using System;
@@ -192,21 +187,6 @@ namespace DrariRix.Pages.Dashboard
 
                 if (busData.Status.ToLower().Equals("error") || busData.StudentStatus.Equals("2") || busData.StudentStatus.Equals("3") || busData.StudentStatus.Equals("5"))
                     return;
-
-                if (IsInitialized is false)
-                {
-                    Device.BeginInvokeOnMainThread(async () =>
-                    {
-                        foreach (var item in busData.Drivers)
-                        {
-                            if (!(ActiveChild.IsAbsenceView is null))
-                                await ActiveChild.IsAbsenceView.SetPersonView(item.Name, busData.BusNu, item.DriverImage);
-                            if (!(ActiveChild.IsBoardingView is null))
-                                await ActiveChild.IsBoardingView.SetPersonView(item.Name, busData.BusNu, item.DriverImage);
-                        }
-                    });
-                    IsInitialized = true;
-                }
 
                 if (busData.FleetInfo.Count > 0)
                     ShowMap(busData);

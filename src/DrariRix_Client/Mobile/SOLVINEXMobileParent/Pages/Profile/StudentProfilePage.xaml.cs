@@ -14,7 +14,6 @@ using DrariRix.Statics;
 using DrariRix.Views;
 using Microsoft.AppCenter.Analytics;
 using Acr.UserDialogs;
-using DrariRix.Interfaces;
 using System.Globalization;
 
 namespace DrariRix.Pages.Profile
@@ -196,7 +195,7 @@ namespace DrariRix.Pages.Profile
             ListViewItem SelectedItem = e.SelectedItem as ListViewItem;
             if (!IsEditingModeOn)
             {
-                DisplayAlert(Resources.Languages.AppResources.ApplicationTitle, "You can update the information while in editing mode only. For editing mode, press 'edit' button.", Resources.Languages.AppResources.OK);
+                DisplayAlert(DrariRix.Resources.Languages.AppResources.ApplicationTitle, "You can update the information while in editing mode only. For editing mode, press 'edit' button.", DrariRix.Resources.Languages.AppResources.OK);
             }
             else
             {
@@ -251,7 +250,7 @@ namespace DrariRix.Pages.Profile
                         break;
                     default:
                         {
-                            DisplayAlert(Resources.Languages.AppResources.ApplicationTitle, "This information is not editable.", Resources.Languages.AppResources.OK);
+                            DisplayAlert(DrariRix.Resources.Languages.AppResources.ApplicationTitle, "This information is not editable.", DrariRix.Resources.Languages.AppResources.OK);
                         }
                         break;
                 }
@@ -276,28 +275,28 @@ namespace DrariRix.Pages.Profile
                         UserDialogs.Instance.HideLoading();
                         if (response == null || !response.IsSuccessStatusCode)
                         {
-                            await DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", Resources.Languages.AppResources.OK);
+                            await DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", DrariRix.Resources.Languages.AppResources.OK);
                             return;
                         }
                         string ResponseString = await response.Content.ReadAsStringAsync();
                         if (ResponseString == null)
                         {
-                            await DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", Resources.Languages.AppResources.OK);
+                            await DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", DrariRix.Resources.Languages.AppResources.OK);
                             return;
                         }
                         Response ResponseModel = JsonConvert.DeserializeObject<Response>(ResponseString);
                         if (!ResponseModel.Status.ToLower().Equals("success"))
                         {
-                            await DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", Resources.Languages.AppResources.OK);
+                            await DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", DrariRix.Resources.Languages.AppResources.OK);
                             return;
                         }
-                        await DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "Profile has been saved successfully.", Resources.Languages.AppResources.OK);
+                        await DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "Profile has been saved successfully.", DrariRix.Resources.Languages.AppResources.OK);
                         LoadProfile();
                     }
                     catch (Exception ex)
                     {
                         Crashes.TrackError(ex, Helpers.Helpers.GetCrashInfoDictionary("UpdateDataService.OnDataReceive()", "Saving child profile data got failed on Service Response.", ex.Message, "StudentProfilePage"));
-                        await DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", Resources.Languages.AppResources.OK);
+                        await DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "Sorry, unable to update student profile. Please try again later.", DrariRix.Resources.Languages.AppResources.OK);
                     }
                 };
                 await Service.GetData($"{Constant.ServiceURL}student_profile_update",
@@ -307,7 +306,7 @@ namespace DrariRix.Pages.Profile
             }
             catch (Exception ex)
             {
-                await DisplayAlert(Resources.Languages.AppResources.ErrorHeadingText, "Sorry, unable to update student profile. Please try again later.", Resources.Languages.AppResources.OK);
+                await DisplayAlert(DrariRix.Resources.Languages.AppResources.ErrorHeadingText, "Sorry, unable to update student profile. Please try again later.", DrariRix.Resources.Languages.AppResources.OK);
                 Crashes.TrackError(ex, Helpers.Helpers.GetCrashInfoDictionary("SaveProfile()", "Saving child profile data got failed on Service Request.", ex.Message, "StudentProfilePage"));
             }
             finally

@@ -28,7 +28,7 @@ namespace DrariRix.Pages.Dashboard
          * Initializing Variables
          ******************************************************/
         Child ActiveChild;
-        SignUp UserData;
+        Models.SignUp UserData;
         Models.Profile ParentProfile;
 
         bool IsKeepPollingData = true;
@@ -132,7 +132,7 @@ namespace DrariRix.Pages.Dashboard
             IsInitialized = false;
             IsImageLoaded = false;
 
-            UserData = JsonConvert.DeserializeObject<SignUp>(IKVStorage.Load("user"));
+            UserData = JsonConvert.DeserializeObject<Models.SignUp>(IKVStorage.Load("user"));
 
             if (string.IsNullOrEmpty(App.DeviceToken))
             {

@@ -181,11 +181,11 @@ namespace DrariRix.Pages.Maps
 								IsKeepRunning = false;
 								if (busData.Status.ToLower().Equals("error") || busData.StudentStatus.Equals("2") || busData.StudentStatus.Equals("5"))
 								{
-									await DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "No bus tracking available because this child is already dropped.", Resources.Languages.AppResources.OK);
+									await DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "No bus tracking available because this child is already dropped.", DrariRix.Resources.Languages.AppResources.OK);
 								}
 								else if (busData.StudentStatus.Equals("3"))
 								{
-									await DisplayAlert(Resources.Languages.AppResources.AlertHeadingText, "No tracking available because, this child has missed the school bus.", Resources.Languages.AppResources.OK);
+									await DisplayAlert(DrariRix.Resources.Languages.AppResources.AlertHeadingText, "No tracking available because, this child has missed the school bus.", DrariRix.Resources.Languages.AppResources.OK);
 								}
 								await Navigation.PopAsync();
 							}

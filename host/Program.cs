@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Acr.UserDialogs;
+using Microsoft.AppCenter.Crashes;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+
+namespace DrariRix.Host
+{
+    //Starts the app on this machine and plays the phone on the console.
+    public static class Program
+    {
+        static Page shownPage;
+
+        public static async Task Main()
+        {
+            var dataFolder = Environment.GetEnvironmentVariable("DRARIRIX_DATA");
+            if (string.IsNullOrEmpty(dataFolder))
+                dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DrariRix");
+
+            Platform.AlertShown += alert => Console.WriteLine($"[alert] {alert.Title}: {alert.Message}  ({string.Join(" / ", Choices(alert).Select((choice, i) => $"{i + 1} {choice}"))})");
+            Platform.UnhandledException += ex => Console.WriteLine($"[error] {ex}");
+            UserDialogs.Instance.LoadingChanged += text => Console.WriteLine(text == null ? "[loading done]" : $"[loading] {text}");
+            UserDialogs.Instance.ToastShown += toast => Console.WriteLine($"[toast] {toast.Message}");
+            Crashes.ErrorTracked += error => Console.WriteLine($"[crash report] {string.Join(", ", error.Properties?.Select(p => $"{p.Key}: {p.Value}") ?? Enumerable.Empty<string>())} {error.Exception?.Message}");
+
+            await Phone.Start(dataFolder);
+            await Phone.SendPushToken();
+            _ = WatchPages();
+
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                try
+                {
+                    await Platform.RunAsync(() => Play(line.Trim()));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[?] {ex.Message}");
+                }
+            }
+
+            if (line == null)
+                await Task.Delay(-1);
+        }
+
+        static string[] Choices(Alert alert)
+        {
+            return (alert.Buttons ?? new string[0]).Prepend(alert.Destruction).Prepend(alert.Accept).Append(alert.Cancel).Where(choice => choice != null).ToArray();
+        }
+
+        //A line typed at the console: the answer to the alert shown, else a command.
+        static void Play(string line)
+        {
+            var alert = Platform.Alerts.FirstOrDefault();
+            if (alert != null)
+            {
+                var choices = Choices(alert);
+                alert.Answer(int.TryParse(line, out var n) && n > 0 && n <= choices.Length ? choices[n - 1] : line);
+                return;
+            }
+
+            var words = line.Split(' ', 3);
+            switch (words[0])
+            {
+                case "back": Platform.BackButton(); break;
+                case "push": var parts = line.Substring(5).Split('|'); _ = Phone.Notify(parts[0], parts.ElementAtOrDefault(1)); break;
+                case "offline": CrossConnectivity.Current.RaiseConnectivityChanged(false); break;
+                case "online": CrossConnectivity.Current.RaiseConnectivityChanged(true); break;
+                case "tap": Screen.Tap(words[1]); break;
+                case "type": Screen.Type(words[1], words.ElementAtOrDefault(2) ?? string.Empty); break;
+                case "pick": Screen.Pick(words[1], int.Parse(words[2])); break;
+                case "show": Show(); break;
+                default: Console.WriteLine("[?] back | push TITLE|TEXT | offline | online | tap NAME | type NAME TEXT | pick NAME N | show | quit"); break;
+            }
+        }
+
+        //Prints the page shown whenever another one shows.
+        static async Task WatchPages()
+        {
+            while (true)
+            {
+                var page = await Platform.RunAsync(() => Platform.CurrentPage);
+                if (page != shownPage)
+                {
+                    shownPage = page;
+                    Console.WriteLine($"[page] {page?.GetType().Name} {page?.Title}");
+                }
+
+                await Task.Delay(300);
+            }
+        }
+
+        //Prints the texts of the page shown.
+        static void Show()
+        {
+            var page = Platform.CurrentPage;
+            foreach (var field in page.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+            {
+                switch (field.GetValue(page))
+                {
+                    case Label label when label.IsVisible: Console.WriteLine($"  {field.Name}: {label.Text}"); break;
+                    case InputView input when input.IsVisible: Console.WriteLine($"  {field.Name} [{input.Text}]"); break;
+                    case Button button when button.IsVisible: Console.WriteLine($"  {field.Name} <{button.Text}>"); break;
+                    case ListView list when list.IsVisible: Console.WriteLine($"  {field.Name}: {list.ItemsSource?.Cast<object>().Count()} rows"); break;
+                }
+            }
+
+            foreach (var item in page.ToolbarItems)
+                Console.WriteLine($"  <{item.Text}>");
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System.Threading.Tasks;
+using DrariRix.Pages.Dashboard;
+using DrariRix.Pages.MainMenu;
+using DrariRix.Pages.SignUp;
+using DrariRix.Pages.Welcome;
+using DrariRix.Host;
+using DrariRix.Services;
+using Xamarin.Essentials;
+using Xunit;
+
+namespace DrariRix.Tests
+{
+    public class StartTests : AppTest
+    {
+        [Fact]
+        public async Task SignedOutStartShowsWelcomePage()
+        {
+            await Start();
+
+            Assert.IsType<WelcomePage>(Page);
+            NoCrashReport();
+        }
+
+        [Fact]
+        public async Task SignedInStartShowsDashboardInMenu()
+        {
+            await Start("971501234567");
+
+            Assert.IsType<MainMenuPage>(Phone.App.MainPage);
+            await Until(() => Page is DashboardPage);
+            NoCrashReport();
+        }
+
+        [Fact]
+        public async Task SignedInWithoutProfileSignsInAgain()
+        {
+            await Start("971501234567", folder => Preferences.Remove("profile"));
+
+            Assert.IsType<SignUpPage>(Phone.App.MainPage);
+            await Until(() => Page is DashboardPage);
+            Assert.False(string.IsNullOrEmpty(IKVStorage.Load("profile")));
+        }
+    }
+}
