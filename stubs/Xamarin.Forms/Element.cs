@@ -19,8 +19,6 @@ namespace Xamarin.Forms
         public Guid Id { get; } = Guid.NewGuid();
         public string StyleId { get; set; }
 
-        public string ClassId { get; set; }
-
         public Element Parent
         {
             get { return parent; }

@@ -1,4 +1,4 @@
-// Stand-in for the Xamarin.Forms package: attributes, markup extension interfaces, resources, styles, gestures, commands.
+// Stand-in for the Xamarin.Forms package: attributes, markup extension interface, resources, tap gestures.
 using System;
 using System.Collections.Generic;
 
