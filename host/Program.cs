@@ -70,11 +70,13 @@ namespace DrariRix.Host
                 case "push": var parts = line.Substring(5).Split('|'); _ = Phone.Notify(parts[0], parts.ElementAtOrDefault(1)); break;
                 case "offline": CrossConnectivity.Current.RaiseConnectivityChanged(false); break;
                 case "online": CrossConnectivity.Current.RaiseConnectivityChanged(true); break;
-                case "tap": Screen.Tap(words[1]); break;
+                case "tap": Screen.Tap(line.Substring(4).Trim()); break;
                 case "type": Screen.Type(words[1], words.ElementAtOrDefault(2) ?? string.Empty); break;
                 case "pick": Screen.Pick(words[1], int.Parse(words[2])); break;
                 case "show": Show(); break;
-                default: Console.WriteLine("[?] back | push TITLE|TEXT | offline | online | tap NAME | type NAME TEXT | pick NAME N | show | quit"); break;
+                case "menu": Screen.OpenMenu(); break;
+                case "drag": Screen.Drag(words[1], words[2]); break;
+                default: Console.WriteLine("[?] back | push TITLE|TEXT | offline | online | tap NAME or BUTTON TEXT | type NAME TEXT | pick NAME N | drag MAP LAT,LNG | show | menu | quit"); break;
             }
         }
 
@@ -104,7 +106,9 @@ namespace DrariRix.Host
                 {
                     case Label label when label.IsVisible: Console.WriteLine($"  {field.Name}: {label.Text}"); break;
                     case InputView input when input.IsVisible: Console.WriteLine($"  {field.Name} [{input.Text}]"); break;
+                    case Switch toggle when toggle.IsVisible: Console.WriteLine($"  {field.Name} ({(toggle.IsToggled ? "on" : "off")})"); break;
                     case Button button when button.IsVisible: Console.WriteLine($"  {field.Name} <{button.Text}>"); break;
+                    case Xamarin.Forms.GoogleMaps.Map map: Console.WriteLine($"  {field.Name}: centre {map.CameraPosition.Target.Latitude},{map.CameraPosition.Target.Longitude}, {map.Pins.Count} pins, circles {string.Join(" ", map.Circles.Select(c => $"{c.Center.Latitude},{c.Center.Longitude} {c.Radius.Meters}m"))}"); break;
                     case ListView list when list.IsVisible: Console.WriteLine($"  {field.Name}: {list.ItemsSource?.Cast<object>().Count()} rows"); break;
                 }
             }

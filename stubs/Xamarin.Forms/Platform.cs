@@ -70,12 +70,13 @@ namespace Xamarin.Forms
             queue.Add(work);
         }
 
-        // A timer's callback runs on the UI thread when due; it goes on while it returns true.
+        // A timer's callback runs on the UI thread when due; it goes on while it returns true and the app that started it is still the current one.
         internal static void AddTimer(TimeSpan interval, Func<bool> callback)
         {
+            var app = Application.Current;
             Task.Delay(interval).ContinueWith(t => Post(() =>
             {
-                if (callback())
+                if (app == Application.Current && callback())
                 {
                     AddTimer(interval, callback);
                 }
@@ -145,6 +146,15 @@ namespace Xamarin.Forms
         {
             Action show = () =>
             {
+                // Another app shown: the alerts and modal pages of the one before go with it.
+                if (shownApp != null && shownApp != app)
+                {
+                    lock (alerts)
+                    {
+                        alerts.Clear();
+                    }
+                    Navigator.ClearModals();
+                }
                 shownApp = app;
                 if (app.MainPage != null)
                 {
