@@ -415,6 +415,7 @@ namespace Xamarin.Forms
         public Application()
         {
             current = this;
+            Navigator.ClearModals(); // a new application starts without the modal pages of the one before
         }
 
         public static Application Current
