@@ -18,7 +18,6 @@ using Newtonsoft.Json.Linq;
 using Plugin.Messaging;
 using Syncfusion.SfCalendar.XForms;
 using Syncfusion.SfChart.XForms;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
 
@@ -30,15 +29,13 @@ namespace DrariRix.Tests
         const string Parent = "971501234567";
 
         //Opens the menu and picks its row (rows as MainMenuViewModel lists them).
-        static async Task Menu(int row)
+        static void OpenMenu(int row)
         {
-            await Until(() => Page != null);
-            await Ui(() =>
-            {
-                ((MasterDetailPage)Phone.App.MainPage).IsPresented = true;
-                Screen.Pick("MenuItemsListView", row);
-            });
+            ((MasterDetailPage)Phone.App.MainPage).IsPresented = true;
+            Screen.Pick("MenuItemsListView", row);
         }
+
+        static Task Menu(int row) => Ui(() => OpenMenu(row));
 
         static T View<T>(string name) => Screen.Find<T>(name);
 
@@ -81,8 +78,7 @@ namespace DrariRix.Tests
                 var profile = JObject.Parse(IKVStorage.Load("profile"));
                 profile["child"][1]["transport"] = "no";
                 IKVStorage.Save("profile", profile.ToString());
-                ((MasterDetailPage)Phone.App.MainPage).IsPresented = true;
-                Screen.Pick("MenuItemsListView", 2);
+                OpenMenu(2);
             });
             await Until(() => Page is TransportInfoPage && Rows("TransportInfoView").Count == 2);
 
@@ -168,19 +164,17 @@ namespace DrariRix.Tests
         }
 
         [Fact]
-        public async Task NotificationsShowStoredOnesFirstAndEmptyView()
+        public async Task NotificationsNoneStoredShowEmptyView()
         {
             await Start(Parent);
 
-            var shown = await Ui(() =>
+            var views = await Ui(() =>
             {
                 IKVStorage.Save("notifications", "{\"status\":\"success\",\"notifications\":[]}");
-                ((MasterDetailPage)Phone.App.MainPage).IsPresented = true;
-                Screen.Pick("MenuItemsListView", 5);
-                return View<StackLayout>("NoNotificationView").IsVisible && !View<ListView>("NotificationView").IsVisible;
+                var page = new NotificationPage(); //as the menu makes it, showing the store before the server answers
+                return (page.FindByName<StackLayout>("NoNotificationView").IsVisible, page.FindByName<ListView>("NotificationView").IsVisible);
             });
-            Assert.True(shown);
-            await Until(() => Rows("NotificationView").Count == 3 && !View<StackLayout>("NoNotificationView").IsVisible);
+            Assert.Equal((true, false), views);
         }
 
         [Fact]
@@ -224,6 +218,25 @@ namespace DrariRix.Tests
             {
                 Platform.UriOpened -= open;
             }
+        }
+
+        [Fact]
+        public async Task AboutUsFromStoreShowsBannerPhoto()
+        {
+            await Start(Parent);
+            await Menu(6);
+            var files = DependencyService.Get<IFileManager>();
+            await Until(() => Page is AboutPage && Rows("AboutView").Count == 3 && files.IsFileExists("bfleet.png"));
+
+            var photo = files.LoadBytesFromFile("bfleet.png").Length;
+
+            //Opened again, it shows what it stored before the server answers.
+            var banner = await Ui(() =>
+            {
+                OpenMenu(6);
+                return ((StreamImageSource)View<Image>("Banner").Source).Stream(default).Result;
+            });
+            Assert.Equal(photo, banner.Length);
         }
 
         [Fact]

@@ -143,6 +143,7 @@ namespace DrariRix.Pages.About
                 }
 
                 Analytics.TrackEvent("Loading About Us Data from Cache");
+                GalleryImages = companyData.Gallery;
                 ShowData();
             }
             catch (Exception exception)
