@@ -536,6 +536,31 @@ namespace DrariRix.Server
             return Success("Student profile updated.");
         }
 
+        // The bus's device: the attendant marks a child picked (1), dropped (2) or not picked (3) on a trip today, where the bus is.
+        public JsonObject MarkAttendance(Fields f)
+        {
+            if (Missing(f, "student_id", "mark", "status") is { } error)
+                return error;
+
+            var child = Find("children", "id", f["student_id"]);
+            if (child == null)
+                return Error("Unknown student.");
+
+            if (!Locations.ContainsKey(f["mark"]))
+                return Error($"Unknown mark {f["mark"]}.");
+
+            if (Data["attendance"] is not JsonArray records)
+                Data["attendance"] = records = new JsonArray();
+
+            if (Record(child, 0) is not { } today)
+                records.Add(today = new JsonObject { ["student_id"] = Text(child, "id"), ["day"] = 0 });
+
+            today[f["mark"] + "_status"] = f["status"];
+            today[f["mark"] + "_time"] = DateTime.Now.ToString("HH:mm:ss", Invariant);
+            today[Locations[f["mark"]]] = f["location"] ?? "";
+            return Success("Attendance marked.");
+        }
+
         // Helpers.
         static JsonObject Error(string message) => new() { ["status"] = "error", ["message"] = message };
 

@@ -43,7 +43,8 @@ var handlers = new Dictionary<string, Func<Fields, JsonObject>>
     ["about_us"] = api.AboutUs,
     ["application_terms_policy"] = api.TermsPolicy,
     ["parent_profile_update"] = api.ParentProfileUpdate,
-    ["student_profile_update"] = api.StudentProfileUpdate
+    ["student_profile_update"] = api.StudentProfileUpdate,
+    ["mark_attendance"] = api.MarkAttendance
 };
 
 var json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };

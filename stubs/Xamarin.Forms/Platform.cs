@@ -145,6 +145,9 @@ namespace Xamarin.Forms
         {
             Action show = () =>
             {
+                // The app shown before is gone: its pages disappear.
+                Navigator.ClearModals();
+                shownApp?.MainPage?.SendDisappearing();
                 shownApp = app;
                 if (app.MainPage != null)
                 {

@@ -297,7 +297,6 @@ namespace DrariRix.Pages.Profile
 
         private void Address_TextChanged(object sender, TextChangedEventArgs e)
         {
-            CheckChanges();
             if (!DataValidators.IsValid(Address.Text) || Address.Text.Length > 200)
             {
                 Address.BackgroundColor = Color.Pink;
@@ -308,11 +307,11 @@ namespace DrariRix.Pages.Profile
                 Address.BackgroundColor = Color.LightGreen;
                 IsAddressValid = true;
             }
+            CheckChanges();
         }
 
         private void Email_TextChanged(object sender, TextChangedEventArgs e)
         {
-            CheckChanges();
             if (!DataValidators.IsValidEmail(Email.Text))
             {
                 Email.BackgroundColor = Color.Pink;
@@ -323,6 +322,7 @@ namespace DrariRix.Pages.Profile
                 Email.BackgroundColor = Color.LightGreen;
                 IsEmailValid = true;
             }
+            CheckChanges();
         }
 
         private void Phone_TextChanged(object sender, TextChangedEventArgs e)
@@ -342,7 +342,6 @@ namespace DrariRix.Pages.Profile
 
         private void Name_TextChanged(object sender, TextChangedEventArgs e)
         {
-            CheckChanges();
             if (!DataValidators.IsValid(Name.Text))
             {
                 Name.BackgroundColor = Color.Pink;
@@ -353,6 +352,7 @@ namespace DrariRix.Pages.Profile
                 Name.BackgroundColor = Color.LightGreen;
                 IsNameValid = true;
             }
+            CheckChanges();
         }
 
         private async void SelectCountry()
@@ -386,15 +386,15 @@ namespace DrariRix.Pages.Profile
         protected override bool OnBackButtonPressed()
         {
             CheckChanges();
+            _cannotExit = IsChangesOccurred;
             if (IsChangesOccurred)
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    _cannotExit = true;
                     if (await DisplayAlert("Alert", "App detected unsaved changes. Do you still want to continue? All changes will be lost.", "Proceed", "No"))
                     {
                         _cannotExit = false;
-                        OnBackButtonPressed();
+                        await Navigation.PopAsync();
                     }
                 });
 

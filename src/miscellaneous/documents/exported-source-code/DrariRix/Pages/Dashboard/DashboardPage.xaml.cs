@@ -32,6 +32,7 @@ namespace DrariRix.Pages.Dashboard
         Models.Profile ParentProfile;
 
         bool IsKeepPollingData = true;
+        int PollingRound;
         bool IsInitialized = false;
         bool IsImageLoaded = false;
         bool IsHideLoader = true;
@@ -60,8 +61,22 @@ namespace DrariRix.Pages.Dashboard
 
             GetUserLocationFromCache();
 
+            NavigationPage.SetBackButtonTitle(this, "Back");
+            MainView.FadeTo(1, 750);
+
+            CSV.ChildSelected += CSV_ChildSelected;
+        }
+
+        //Polls while the page is shown; each appearing starts a new round, and the rounds before it stop.
+        private void StartPolling()
+        {
+            int round = ++PollingRound;
+
             Device.StartTimer(TimeSpan.FromSeconds(10), () =>
             {
+                if (round != PollingRound || !IsKeepPollingData)
+                    return false;
+
                 LoadUserProfile();
 
                 if (App.IsProfileUpdateCheckDone && !App.IsUserLocationCheckDone)
@@ -74,14 +89,12 @@ namespace DrariRix.Pages.Dashboard
 
             Device.StartTimer(TimeSpan.FromSeconds(3), () =>
             {
+                if (round != PollingRound || !IsKeepPollingData)
+                    return false;
+
                 StartTracking();
                 return IsKeepPollingData;
             });
-
-            NavigationPage.SetBackButtonTitle(this, "Back");
-            MainView.FadeTo(1, 750);
-
-            CSV.ChildSelected += CSV_ChildSelected;
         }
 
         private void GetUserLocationFromCache()
@@ -129,6 +142,7 @@ namespace DrariRix.Pages.Dashboard
             Analytics.TrackEvent("Dashboard Page Loaded.");
 
             IsKeepPollingData = true;
+            StartPolling();
             IsInitialized = false;
             IsImageLoaded = false;
 
@@ -195,13 +209,13 @@ namespace DrariRix.Pages.Dashboard
                 GateIn.Text = ActiveChild.CampusCheckIn + " (" + ActiveChild.CheckInGate + ")";
             } 
 
-            if (string.IsNullOrEmpty(ActiveChild.CampusCheckOut) || string.IsNullOrEmpty(ActiveChild.CampusCheckOut) || ActiveChild.CampusCheckOut.Equals("00:00:00"))
+            if (string.IsNullOrEmpty(ActiveChild.CampusCheckOut) || string.IsNullOrEmpty(ActiveChild.CheckOutGate) || ActiveChild.CampusCheckOut.Equals("00:00:00"))
             {
                 GateOut.Text = "N/A";
             }
             else
             {
-                GateOut.Text = ActiveChild.CampusCheckOut + " (" + ActiveChild.CampusCheckOut + ")";
+                GateOut.Text = ActiveChild.CampusCheckOut + " (" + ActiveChild.CheckOutGate + ")";
             }
         }
 

@@ -137,7 +137,6 @@ namespace DrariRix.Pages.Maps
 			Map.Pins.Add(BusPin);
 
 			RetryCount = 0;
-			StartTracking();
 		}
 
 		async void StartTracking()
