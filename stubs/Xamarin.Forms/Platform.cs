@@ -146,7 +146,7 @@ namespace Xamarin.Forms
         {
             Action show = () =>
             {
-                // Another app shown: the alerts and modal pages of the one before go with it.
+                // Another app shown: the alerts, modal pages and pages of the one before go with it.
                 if (shownApp != null && shownApp != app)
                 {
                     lock (alerts)
@@ -154,6 +154,7 @@ namespace Xamarin.Forms
                         alerts.Clear();
                     }
                     Navigator.ClearModals();
+                    shownApp.MainPage?.SendDisappearing();
                 }
                 shownApp = app;
                 if (app.MainPage != null)
