@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using DrariRix.Host;
+using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json.Linq;
 using Xamarin.Essentials;
@@ -48,6 +49,7 @@ namespace DrariRix.Tests
             Environment.SetEnvironmentVariable("DRARIRIX_SERVER", Url);
             Until(() => serverOutput.ToString().Contains("Now listening"), 30).Wait();
             Crashes.Errors.Clear();
+            Analytics.Events.Clear();
         }
 
         public void Dispose()

@@ -1,10 +1,10 @@
 using System.Threading.Tasks;
 using DrariRix.Pages.Dashboard;
 using DrariRix.Pages.MainMenu;
-using DrariRix.Pages.SignUp;
 using DrariRix.Pages.Welcome;
 using DrariRix.Host;
 using DrariRix.Services;
+using Microsoft.AppCenter.Analytics;
 using Xamarin.Essentials;
 using Xunit;
 
@@ -36,8 +36,8 @@ namespace DrariRix.Tests
         {
             await Start("971501234567", folder => Preferences.Remove("profile"));
 
-            Assert.IsType<SignUpPage>(Phone.App.MainPage);
             await Until(() => Page is DashboardPage);
+            Assert.Contains(Analytics.Events, e => e.Name == "Auto Sign In.");
             Assert.False(string.IsNullOrEmpty(IKVStorage.Load("profile")));
         }
     }
