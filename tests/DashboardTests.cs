@@ -26,8 +26,6 @@ namespace DrariRix.Tests
 
         internal static Task Tap(string name) => Ui(() => Screen.Tap(name));
 
-        static Task TapButton(string text) => Ui(() => Page.Descendants().OfType<Button>().First(button => button.Text == text).SendClicked());
-
         static Map Map => Screen.Find<Map>("Map");
 
         static Task StartOnDashboard(string name = "Omar Al Mansoori") => Until(() => Page is DashboardPage && Screen.Find<Label>("StudentName").Text == name);
@@ -103,7 +101,7 @@ namespace DrariRix.Tests
             await StartOnDashboard();
 
             await Until(() => Map.Pins.Single().Position.Equals(new Position(25.2011, 55.2728)));
-            await TapButton("Track Bus");
+            await Tap("Track Bus");
             await Until(() => Page is MapPage && Map.Pins.Single().Position.Equals(new Position(25.2011, 55.2728)));
             Assert.Equal("Omar's Bus", Page.Title);
             Assert.StartsWith("Last Updated: ", await Ui(() => Map.Pins.Single().Address));
@@ -113,7 +111,7 @@ namespace DrariRix.Tests
             await Until(() => Page is DashboardPage && Screen.Find<Label>("SDT").Text != "In Bus");
             Assert.Empty(Platform.Alerts);
 
-            await TapButton("Track Bus");
+            await Tap("Track Bus");
             await Answer("already dropped off by the bus");
             NoCrashReport();
         }
@@ -151,14 +149,14 @@ namespace DrariRix.Tests
         [Fact]
         public async Task IncompleteProfileWarnsAndMissingNotificationPointPrompts()
         {
-            await Start("971559876543", folder => App.IsProfileUpdateCheckDone = App.IsUserLocationCheckDone = false);
+            await Start("971559876543");
 
             await Answer("profile information is not complete", "Update Now");
             await Until(() => Page is ParentProfilePage);
             await Ui(() => Platform.BackButton());
             await StartOnDashboard("Arjun Sharma");
 
-            await TapButton("Track Bus");
+            await Tap("Track Bus");
             await Answer("not registered for the particular trip");
 
             await Until(() => Platform.Alerts.Any(a => a.Message.Contains("Notification point is not set")), 15);

@@ -47,6 +47,7 @@ namespace DrariRix.Tests
             server.OutputDataReceived += (s, e) => { lock (serverOutput) serverOutput.AppendLine(e.Data); };
             server.BeginOutputReadLine();
             Environment.SetEnvironmentVariable("DRARIRIX_SERVER", Url);
+            Platform.Start();
             Until(() => serverOutput.ToString().Contains("Now listening"), 30).Wait();
             Crashes.Errors.Clear();
             Analytics.Events.Clear();
@@ -88,6 +89,9 @@ namespace DrariRix.Tests
                 Preferences.Set("child", "0");
             }
 
+            //The app's statics, as a new process has them.
+            App.UserLocation = null;
+            App.IsUserLocationCheckDone = App.IsProfileUpdateCheckDone = App.IsUserLocationUpdated = false;
             prepare?.Invoke(folder);
             await Phone.Start(folder);
             await Platform.IdleAsync();
@@ -99,7 +103,7 @@ namespace DrariRix.Tests
         protected static async Task Until(Func<bool> condition, double seconds = 10)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!(Platform.IsUIThread || !IsStarted ? condition() : await Platform.RunAsync(condition)))
+            while (!await Platform.RunAsync(condition))
             {
                 if (DateTime.UtcNow > end)
                     throw new TimeoutException("The app did not get there in time.");
@@ -108,7 +112,14 @@ namespace DrariRix.Tests
             }
         }
 
-        static bool IsStarted => Phone.App != null;
+        //Opens the main menu and picks its row (rows as MainMenuViewModel lists them).
+        protected static void OpenMenu(int row)
+        {
+            Screen.OpenMenu();
+            Screen.Pick("MenuItemsListView", row);
+        }
+
+        protected static Task Menu(int row) => Ui(() => OpenMenu(row));
 
         protected static Task Ui(Action action) => Platform.RunAsync(action);
 

@@ -28,15 +28,6 @@ namespace DrariRix.Tests
     {
         const string Parent = "971501234567";
 
-        //Opens the menu and picks its row (rows as MainMenuViewModel lists them).
-        static void OpenMenu(int row)
-        {
-            ((MasterDetailPage)Phone.App.MainPage).IsPresented = true;
-            Screen.Pick("MenuItemsListView", row);
-        }
-
-        static Task Menu(int row) => Ui(() => OpenMenu(row));
-
         static T View<T>(string name) => Screen.Find<T>(name);
 
         static List<object> Rows(string list) => View<ListView>(list).ItemsSource?.Cast<object>().ToList() ?? new List<object>();

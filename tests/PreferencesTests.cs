@@ -23,22 +23,12 @@ namespace DrariRix.Tests
 {
     public class PreferencesTests : AppTest
     {
-        //A new phone also has the app's statics as a new process has them.
-        static void NewProcess(string folder)
-        {
-            App.UserLocation = null;
-            App.IsUserLocationCheckDone = App.IsProfileUpdateCheckDone = App.IsUserLocationUpdated = false;
-        }
-
         //As a second start finds it: the notification point that the Dashboard read from the server.
         Action<string> WithStoredPoint(string parent, string unit) => folder =>
         {
-            NewProcess(folder);
             var point = Post("parent_location", new Dictionary<string, string> { { "parent_id", parent }, { "company_id", "1" }, { "unit_id", unit }, { "q", "r" } }).Result;
             Preferences.Set("user_notify_location", point.ToString());
         };
-
-        static Task OpenMenu(int row) => Ui(() => { Screen.OpenMenu(); Screen.Pick("MenuItemsListView", row); });
 
         static List<string> Rows(string list) => Screen.Find<ListView>(list).ItemsSource.Cast<SettingItem>().Select(item => item.Title).ToList();
 
@@ -48,7 +38,7 @@ namespace DrariRix.Tests
         {
             await Start("971501234567", folder => Preferences.Set("privacy_content", "{\"status\":\"success\",\"data\":[{\"heading\":\"Old Terms\",\"description\":\"-\"}]}"));
 
-            var rows = await Ui(() => { Screen.OpenMenu(); Screen.Pick("MenuItemsListView", 8); return Rows("SettingsView"); });
+            var rows = await Ui(() => { OpenMenu(8); return Rows("SettingsView"); });
             Assert.Equal(new[] { "Profile", "Notifications", "Old Terms" }, rows);
 
             await Until(() => Rows("SettingsView").Count == 5);
@@ -64,7 +54,7 @@ namespace DrariRix.Tests
         public async Task NotificationSwitchesSaveToServer()
         {
             await Start("971501234567", folder => { WithStoredPoint("101", "11")(folder); Preferences.Set("generalPref", "OFF"); });
-            await OpenMenu(8);
+            await Menu(8);
             await Ui(() => Screen.Pick("SettingsView", 1));
 
             Assert.False(Screen.Find<Switch>("GeneralNotify").IsToggled);
@@ -85,7 +75,7 @@ namespace DrariRix.Tests
         [Fact]
         public async Task NotificationPointSetFromDashboardPrompt()
         {
-            await Start("971559876543", NewProcess);
+            await Start("971559876543");
             Geolocation.DeviceLocation = new Location(25.23, 55.4);
             await Answer("profile information is not complete", "Skip");
             await Until(() => Platform.Alerts.Any(alert => alert.Message.Contains("point is not set")), 30);
@@ -114,7 +104,7 @@ namespace DrariRix.Tests
             await Phone.SendPushToken();
             Assert.StartsWith("token-", IKVStorage.Load("token"));
             var events = Analytics.Events.Count;
-            await OpenMenu(0);
+            await Menu(0);
             await Until(() => Analytics.Events.Skip(events).Any(e => e.Name.Contains("register user for receiving notifications completed")));
 
             var vibrations = Vibration.Vibrations.Count;

@@ -26,11 +26,7 @@ namespace DrariRix.Tests
         //The mother's incomplete profile, opened from the Dashboard's warning.
         async Task StartOnMothersProfile()
         {
-            await Start("971559876543", folder =>
-            {
-                App.IsProfileUpdateCheckDone = false;
-                App.IsUserLocationCheckDone = true;
-            });
+            await Start("971559876543", folder => App.IsUserLocationCheckDone = true);
             await Answer("profile information is not complete", "Update Now");
             await Until(() => Page is ParentProfilePage);
         }
@@ -40,11 +36,7 @@ namespace DrariRix.Tests
         {
             await Start("971501234567");
             await Until(() => Page is DashboardPage);
-            await Ui(() =>
-            {
-                ((MasterDetailPage)Phone.App.MainPage).IsPresented = true;
-                Screen.Pick("MenuItemsListView", 1);
-            });
+            await Menu(1);
             await Until(() => Page is ParentProfilePage);
         }
 

@@ -92,7 +92,7 @@ namespace DrariRix.Tests
 
             for (var row = 0; row < pages.Length; row++)
             {
-                await Ui(() => { Screen.OpenMenu(); Screen.Pick("MenuItemsListView", row); });
+                await Menu(row);
                 await Until(() => !((MainMenuPage)Phone.App.MainPage).IsPresented);
                 Assert.Equal(pages[row] + "Page", Page.GetType().Name);
             }
@@ -103,11 +103,11 @@ namespace DrariRix.Tests
         {
             await Start("971501234567");
 
-            await Ui(() => { Screen.OpenMenu(); Screen.Pick("MenuItemsListView", 9); });
+            await Menu(9);
             await Answer("sign out", "No");
             Assert.IsType<MainMenuPage>(Phone.App.MainPage);
 
-            await Ui(() => { Screen.OpenMenu(); Screen.Pick("MenuItemsListView", 9); });
+            await Menu(9);
             await Answer("sign out", "Sign Out");
             await Until(() => Page is SignUpPage);
             Assert.Empty(IKVStorage.Load("login"));
