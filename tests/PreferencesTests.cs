@@ -72,6 +72,33 @@ namespace DrariRix.Tests
             NoCrashReport();
         }
 
+        //At once after sign-in no notification point is known yet: the page opens and offers to set one.
+        [Fact]
+        public async Task NotificationsOpenBeforePointIsKnown()
+        {
+            await Start("971501234567");
+            await Menu(8);
+            await Ui(() => Screen.Pick("SettingsView", 1));
+
+            Assert.Equal("Set Now", Assert.IsType<NotificationSettingsPage>(Page).FindByName<Button>("SetNotificationLocationBtn").Text);
+            NoCrashReport();
+        }
+
+        [Fact]
+        public async Task NotificationSwitchSavesAfterPointPage()
+        {
+            await Start("971501234567", WithStoredPoint("101", "11"));
+            await Menu(8);
+            await Ui(() => { Screen.Pick("SettingsView", 1); Screen.Tap("SetNotificationLocationBtn"); });
+            await Ui(() => Platform.BackButton());
+            await Until(() => Page is NotificationSettingsPage);
+
+            await Ui(() => Screen.Tap("StopPickNotify"));
+            await Until(() => IKVStorage.Load("hpickupPref") == "OFF");
+            var login = await Post("login", new Dictionary<string, string> { { "phone", "971501234567" }, { "uuid", "test" } });
+            Assert.Equal("OFF", (string)login["settings"]["hpickuppref"]);
+        }
+
         [Fact]
         public async Task NotificationPointSetFromDashboardPrompt()
         {

@@ -41,12 +41,6 @@ namespace DrariRix.Pages.Settings
             StopDropNotify.IsToggled = IKVStorage.Load("hdropoffPref").ToLower().Equals("on");
             BusArrivalNotify.IsToggled = IKVStorage.Load("arrivingPref").ToLower().Equals("on");
 
-            GeneralNotify.Toggled += Handle_Toggled;
-            StopPickNotify.Toggled += Handle_Toggled;
-            SchoolDropNotify.Toggled += Handle_Toggled;
-            SchoolPickNotify.Toggled += Handle_Toggled;
-            StopDropNotify.Toggled += Handle_Toggled;
-            BusArrivalNotify.Toggled += Handle_Toggled;
             SetNotificationLocationBtn.Clicked += SetNotificationLocationBtn_Clicked;
 
             if(App.IsUserLocationUpdated || !string.IsNullOrEmpty(App.UserLocation.Details.Status) || Helpers.Helpers.IsLocationAvailable(App.UserLocation.Details.GeoPoints))
@@ -66,6 +60,17 @@ namespace DrariRix.Pages.Settings
         void SetNotificationLocationBtn_Clicked(object sender, EventArgs e)
         {
             Navigation.PushAsync(new SelectLocationPage(), true);
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            GeneralNotify.Toggled += Handle_Toggled;
+            StopPickNotify.Toggled += Handle_Toggled;
+            SchoolDropNotify.Toggled += Handle_Toggled;
+            SchoolPickNotify.Toggled += Handle_Toggled;
+            StopDropNotify.Toggled += Handle_Toggled;
+            BusArrivalNotify.Toggled += Handle_Toggled;
         }
 
         protected override void OnDisappearing()

@@ -107,12 +107,12 @@ namespace DrariRix.Pages.Dashboard
                 }
                 else
                 {
-                    App.UserLocation = new UserLocation();
+                    App.UserLocation = new UserLocation { Details = new Data() };
                 }
             }
             catch
             {
-                App.UserLocation = new UserLocation();
+                App.UserLocation = new UserLocation { Details = new Data() };
             }
         }
 
