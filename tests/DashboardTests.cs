@@ -106,6 +106,11 @@ namespace DrariRix.Tests
             Assert.Equal("Omar's Bus", Page.Title);
             Assert.StartsWith("Last Updated: ", await Ui(() => Map.Pins.Single().Address));
 
+            var rotation = await Ui(() => Map.Pins.Single().Rotation);
+            await Post("bus_location", new Dictionary<string, string> { { "bus_id", "B1" }, { "latitude", "25.1990" }, { "longitude", "55.2738" } });
+            await Until(() => Map.Pins.Single().Position.Equals(new Position(25.199, 55.2738)));
+            Assert.NotEqual(rotation, await Ui(() => Map.Pins.Single().Rotation));
+
             await Mark("501", "s_drop", "2", "25.1973,55.2745");
             await Answer("already dropped");
             await Until(() => Page is DashboardPage && Screen.Find<Label>("SDT").Text != "In Bus");

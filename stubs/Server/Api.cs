@@ -259,20 +259,25 @@ namespace DrariRix.Server
             var drop = Status(today, Marks[type][1]);
             var positions = new JsonArray();
 
+            void Add(JsonNode point, DateTime time) => positions.Add(new JsonObject
+            {
+                ["longitude"] = Text(point, "lng"),
+                ["latitude"] = Text(point, "lat"),
+                ["time"] = time.ToString("yyyy-MM-dd HH:mm:ss", Invariant),
+                ["route_name"] = Route(bus, type)
+            });
+
             var now = DateTime.Now;
             if (trip != null && now >= At(0, Text(trip, "from")))
             {
-                var end = now < At(0, Text(trip, "to")) ? now : At(0, Text(trip, "to"));
+                // The positions the bus reported, newest first; the data file's track comes before the first of them.
+                var reports = trip["reports"] as JsonArray ?? new JsonArray();
+                foreach (var report in reports.Reverse())
+                    Add(report, DateTime.Parse(Text(report, "time"), Invariant));
+
+                var end = reports.Count > 0 ? DateTime.Parse(Text(reports[0], "time"), Invariant) : now < At(0, Text(trip, "to")) ? now : At(0, Text(trip, "to"));
                 foreach (var point in trip["track"].AsArray().OrderBy(p => p["min"].GetValue<int>()))
-                {
-                    positions.Add(new JsonObject
-                    {
-                        ["longitude"] = Text(point, "lng"),
-                        ["latitude"] = Text(point, "lat"),
-                        ["time"] = end.AddMinutes(-point["min"].GetValue<int>()).ToString("yyyy-MM-dd HH:mm:ss", Invariant),
-                        ["route_name"] = Route(bus, type)
-                    });
-                }
+                    Add(point, end.AddMinutes(-point["min"].GetValue<int>()));
             }
 
             return new JsonObject
@@ -559,6 +564,27 @@ namespace DrariRix.Server
             today[f["mark"] + "_time"] = DateTime.Now.ToString("HH:mm:ss", Invariant);
             today[Locations[f["mark"]]] = f["location"] ?? "";
             return Success("Attendance marked.");
+        }
+
+        // The bus's side: its GPS unit reports where it is now, on its trip of today that is on now.
+        public JsonObject BusLocation(Fields f)
+        {
+            if (Missing(f, "bus_id", "latitude", "longitude") is { } error)
+                return error;
+
+            var bus = Find("buses", "id", f["bus_id"]);
+            if (bus == null)
+                return Error("Unknown bus.");
+
+            var trip = TripTypes.Select(type => TodayTrip(bus, type)).FirstOrDefault(IsLive);
+            if (trip == null)
+                return Error("This bus is not on a trip now.");
+
+            if (trip["reports"] is not JsonArray reports)
+                trip["reports"] = reports = new JsonArray();
+
+            reports.Add(new JsonObject { ["lat"] = f["latitude"], ["lng"] = f["longitude"], ["time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", Invariant) });
+            return Success("Location received.");
         }
 
         // Helpers.

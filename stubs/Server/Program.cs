@@ -44,7 +44,8 @@ var handlers = new Dictionary<string, Func<Fields, JsonObject>>
     ["application_terms_policy"] = api.TermsPolicy,
     ["parent_profile_update"] = api.ParentProfileUpdate,
     ["student_profile_update"] = api.StudentProfileUpdate,
-    ["mark_attendance"] = api.MarkAttendance
+    ["mark_attendance"] = api.MarkAttendance,
+    ["bus_location"] = api.BusLocation
 };
 
 var json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
