@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Microsoft.AppCenter.Crashes;
 using Plugin.Connectivity;
+using Plugin.LatestVersion;
+using Plugin.Messaging;
+using Plugin.SimpleAudioPlayer;
+using Plugin.StoreReview;
+using Syncfusion.SfCalendar.XForms;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace DrariRix.Host
@@ -25,6 +32,16 @@ namespace DrariRix.Host
             UserDialogs.Instance.LoadingChanged += text => Console.WriteLine(text == null ? "[loading done]" : $"[loading] {text}");
             UserDialogs.Instance.ToastShown += toast => Console.WriteLine($"[toast] {toast.Message}");
             Crashes.ErrorTracked += error => Console.WriteLine($"[crash report] {string.Join(", ", error.Properties?.Select(p => $"{p.Key}: {p.Value}") ?? Enumerable.Empty<string>())} {error.Exception?.Message}");
+            CrossMessaging.Current.PhoneDialer.CallMade += number => Console.WriteLine($"[call] {number}");
+            CrossMessaging.Current.EmailMessenger.EmailSent += email => Console.WriteLine($"[mail] {string.Join(" ", email.Recipients)}, {email.Subject}");
+            Platform.UriOpened += uri => Console.WriteLine($"[open] {uri}");
+            CrossStoreReview.Current.ReviewPageOpened += appId => Console.WriteLine("[store] review page");
+            CrossLatestVersion.Current.AppOpenedInStore += () => Console.WriteLine("[store] app page");
+            CrossSimpleAudioPlayer.Current.Playing += sound => Console.WriteLine($"[sound] {sound}");
+            Vibration.Vibrated += duration => Console.WriteLine($"[vibrate] {duration.TotalMilliseconds} ms");
+
+            //The store's latest version, from the setting DRARIRIX_STORE_VERSION; none set: the installed one.
+            CrossLatestVersion.Current.LatestVersionNumber = Environment.GetEnvironmentVariable("DRARIRIX_STORE_VERSION");
 
             await Phone.Start(dataFolder);
             await Phone.SendPushToken();
@@ -96,7 +113,7 @@ namespace DrariRix.Host
             }
         }
 
-        //Prints the texts of the page shown.
+        //Prints the texts of the page shown: its views that are shown, each row of its lists and the events of its calendars.
         static void Show()
         {
             var page = Platform.CurrentPage;
@@ -104,17 +121,46 @@ namespace DrariRix.Host
             {
                 switch (field.GetValue(page))
                 {
-                    case Label label when label.IsVisible: Console.WriteLine($"  {field.Name}: {label.Text}"); break;
-                    case InputView input when input.IsVisible: Console.WriteLine($"  {field.Name} [{input.Text}]"); break;
-                    case Switch toggle when toggle.IsVisible: Console.WriteLine($"  {field.Name} ({(toggle.IsToggled ? "on" : "off")})"); break;
-                    case Button button when button.IsVisible: Console.WriteLine($"  {field.Name} <{button.Text}>"); break;
+                    case View view when !Shown(view): break;
+                    case Label label: Console.WriteLine($"  {field.Name}: {label.Text}"); break;
+                    case InputView input: Console.WriteLine($"  {field.Name} [{input.Text}]"); break;
+                    case Switch toggle: Console.WriteLine($"  {field.Name} ({(toggle.IsToggled ? "on" : "off")})"); break;
+                    case Button button: Console.WriteLine($"  {field.Name} <{button.Text}>"); break;
                     case Xamarin.Forms.GoogleMaps.Map map: Console.WriteLine($"  {field.Name}: centre {map.CameraPosition.Target.Latitude},{map.CameraPosition.Target.Longitude}, {map.Pins.Count} pins, circles {string.Join(" ", map.Circles.Select(c => $"{c.Center.Latitude},{c.Center.Longitude} {c.Radius.Meters}m"))}"); break;
-                    case ListView list when list.IsVisible: Console.WriteLine($"  {field.Name}: {list.ItemsSource?.Cast<object>().Count()} rows"); break;
+                    case ListView list:
+                        Console.WriteLine($"  {field.Name}: {list.ItemsSource?.Cast<object>().Count()} rows");
+                        foreach (var cell in list.TemplatedItems)
+                            Console.WriteLine($"    {string.Join(" | ", Texts(cell))}");
+                        break;
+                    case SfCalendar calendar:
+                        Console.WriteLine($"  {field.Name}: {calendar.DataSource?.Count ?? 0} events");
+                        foreach (var item in calendar.DataSource ?? new CalendarEventCollection())
+                            Console.WriteLine($"    {item.StartTime:yyyy-MM-dd} {item.Subject}");
+                        break;
                 }
             }
 
             foreach (var item in page.ToolbarItems)
                 Console.WriteLine($"  <{item.Text}>");
+        }
+
+        //Whether the view and each layout it is in are visible.
+        static bool Shown(Element element)
+        {
+            for (; element != null; element = element.Parent)
+                if (element is VisualElement view && !view.IsVisible)
+                    return false;
+
+            return true;
+        }
+
+        //The texts of the labels shown in a list's cell.
+        static IEnumerable<string> Texts(Cell cell)
+        {
+            if (cell is TextCell textCell)
+                return new[] { textCell.Text };
+
+            return cell.Descendants().OfType<Label>().Where(label => Shown(label) && !string.IsNullOrEmpty(label.Text)).Select(label => label.Text);
         }
     }
 }

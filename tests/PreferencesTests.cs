@@ -78,6 +78,7 @@ namespace DrariRix.Tests
         {
             await Start("971501234567");
             await Menu(8);
+            await Until(() => Rows("SettingsView").Count == 5); //the privacy texts' answer comes within this test, not into the next one's store
             await Ui(() => Screen.Pick("SettingsView", 1));
 
             Assert.Equal("Set Now", Assert.IsType<NotificationSettingsPage>(Page).FindByName<Button>("SetNotificationLocationBtn").Text);

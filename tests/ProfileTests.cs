@@ -148,14 +148,11 @@ namespace DrariRix.Tests
             await Ui(() =>
             {
                 Screen.Pick("InfoView", 3);
-                var dob = Screen.Find<DatePicker>("DobPicker");
-                dob.Date = new DateTime(2015, 4, 20);
-                dob.Unfocus();
+                Screen.Type("DobPicker", "2015-04-20");
                 foreach (var item in new[] { 4, 5 })
                 {
                     Screen.Pick("InfoView", item);
                     Screen.Pick("DataPicker", 2);
-                    Screen.Find<Picker>("DataPicker").Unfocus();
                 }
                 Screen.Pick("InfoView", 6);
             });

@@ -1,4 +1,4 @@
-// Stand-in for the Plugin.LatestVersion package: the store's version is the installed one unless set otherwise.
+// Stand-in for the Plugin.LatestVersion package: the store's version is the installed one unless set otherwise; opening the app's store page tells the device.
 using System;
 using System.Threading.Tasks;
 using Plugin.DeviceInfo;
@@ -17,6 +17,7 @@ namespace Plugin.LatestVersion
         public string LatestVersionNumber { get; set; }
         //Whether the app's store page was opened.
         public bool OpenedInStore { get; set; }
+        public event Action AppOpenedInStore;
 
         public string InstalledVersionNumber => CrossDeviceInfo.Current.AppVersion;
 
@@ -31,6 +32,7 @@ namespace Plugin.LatestVersion
         public Task OpenAppInStore()
         {
             OpenedInStore = true;
+            AppOpenedInStore?.Invoke();
             return Task.CompletedTask;
         }
     }

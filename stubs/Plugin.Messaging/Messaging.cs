@@ -1,4 +1,5 @@
-// Stand-in for the Plugin.Messaging package: dialer and e-mail are there, and record the last call and e-mail.
+// Stand-in for the Plugin.Messaging package: dialer and e-mail are there, record the last call and e-mail, and tell the device of each.
+using System;
 using System.Collections.Generic;
 
 namespace Plugin.Messaging
@@ -18,10 +19,12 @@ namespace Plugin.Messaging
     {
         public bool CanMakePhoneCall => true;
         public string LastNumber { get; set; }
+        public event Action<string> CallMade;
 
         public void MakePhoneCall(string number, string name = null)
         {
             LastNumber = number;
+            CallMade?.Invoke(number);
         }
     }
 
@@ -29,10 +32,12 @@ namespace Plugin.Messaging
     {
         public bool CanSendEmail => true;
         public EmailMessage LastEmail { get; set; }
+        public event Action<EmailMessage> EmailSent;
 
         public void SendEmail(EmailMessage email)
         {
             LastEmail = email;
+            EmailSent?.Invoke(email);
         }
     }
 

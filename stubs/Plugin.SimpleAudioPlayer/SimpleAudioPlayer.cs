@@ -1,4 +1,5 @@
-// Stand-in for the Plugin.SimpleAudioPlayer package: plays nothing, keeps the loaded file name and records what is played.
+// Stand-in for the Plugin.SimpleAudioPlayer package: plays nothing, keeps the loaded file name, records what is played and tells the device.
+using System;
 using System.Collections.Generic;
 
 namespace Plugin.SimpleAudioPlayer
@@ -18,6 +19,7 @@ namespace Plugin.SimpleAudioPlayer
     {
         public string FileName { get; private set; }
         public List<string> Played { get; } = new List<string>();
+        public event Action<string> Playing;
 
         public bool Load(string fileName)
         {
@@ -29,6 +31,7 @@ namespace Plugin.SimpleAudioPlayer
         {
             lock (Played)
                 Played.Add(FileName);
+            Playing?.Invoke(FileName);
         }
     }
 }

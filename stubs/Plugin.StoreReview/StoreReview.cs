@@ -1,4 +1,5 @@
-// Stand-in for the Plugin.StoreReview package: records the review page opened and the reviews asked for.
+// Stand-in for the Plugin.StoreReview package: records the review page opened, and tells the device, and the reviews asked for.
+using System;
 using Plugin.StoreReview.Abstractions;
 
 namespace Plugin.StoreReview.Abstractions
@@ -22,10 +23,12 @@ namespace Plugin.StoreReview
         //The app id of the last review page opened.
         public string OpenedAppId { get; set; }
         public int ReviewRequests { get; set; }
+        public event Action<string> ReviewPageOpened;
 
         public void OpenStoreReviewPage(string appId)
         {
             OpenedAppId = appId;
+            ReviewPageOpened?.Invoke(appId);
         }
 
         public void RequestReview()

@@ -1,4 +1,4 @@
-// Stand-in for the Xamarin.Essentials package: preferences kept in a file of the app's data folder, the device's location from a setting, vibrations recorded.
+// Stand-in for the Xamarin.Essentials package: preferences kept in a file of the app's data folder, the device's location from a setting, vibrations recorded and told to the device.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -146,11 +146,13 @@ namespace Xamarin.Essentials
     {
         //Each vibration asked for, by its duration.
         public static List<TimeSpan> Vibrations { get; } = new List<TimeSpan>();
+        public static event Action<TimeSpan> Vibrated;
 
         public static void Vibrate(double duration)
         {
             lock (Vibrations)
                 Vibrations.Add(TimeSpan.FromMilliseconds(duration));
+            Vibrated?.Invoke(TimeSpan.FromMilliseconds(duration));
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Xamarin.Forms package: ListView, cells and DataTemplate (cells are made from the template for each item).
+// Stand-in for the Xamarin.Forms package: ListView, cells and DataTemplate (cells are made from the template for each item, group headers from their template or display binding).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -64,8 +64,9 @@ namespace Xamarin.Forms
 
     public class TextCell : Cell
     {
+        public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(TextCell), null);
 
-        public string Text { get; set; }
+        public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
     }
 
     public class SelectedItemChangedEventArgs : EventArgs
@@ -192,6 +193,12 @@ namespace Xamarin.Forms
                     if (GroupHeaderTemplate != null)
                     {
                         AddCell(GroupHeaderTemplate, item);
+                    }
+                    else if (GroupDisplayBinding != null)
+                    {
+                        var header = new TextCell();
+                        header.SetBinding(TextCell.TextProperty, GroupDisplayBinding);
+                        AddCell(new DataTemplate(() => header), item);
                     }
                     foreach (var inner in item as IEnumerable ?? new object[0])
                     {

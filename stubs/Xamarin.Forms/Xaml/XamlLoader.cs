@@ -431,7 +431,7 @@ namespace Xamarin.Forms.Xaml
             {
                 throw Error(node, "Cannot convert \"" + text + "\" for " + slot.Name + ": " + (e.InnerException ?? e).Message, e);
             }
-            if (value is BindingBase binding)
+            if (value is BindingBase binding && !typeof(BindingBase).IsAssignableFrom(slot.Type))
             {
                 slot.Bind?.Invoke(binding);
             }
