@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using DrariRix.Host;
@@ -118,6 +119,28 @@ namespace DrariRix.Tests
 
             await Tap("Track Bus");
             await Answer("already dropped off by the bus");
+
+            //Tapped as the Dashboard shows, before the bus's first answer.
+            await Ui(() => { OpenMenu(0); Screen.Tap("Track Bus"); });
+            await Answer("already dropped off by the bus");
+            NoCrashReport();
+        }
+
+        //On a phone that writes decimals with a comma, the server's coordinates read alike: the bus on the Dashboard and MapPage, a point.
+        [Fact]
+        public async Task CoordinatesReadAlikeInCommaCulture()
+        {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fr-FR");
+            await Start(Father);
+            await StartOnDashboard();
+            await Until(() => Map.Pins.Single().Position.Equals(new Position(25.2011, 55.2728)));
+            await Tap("Track Bus");
+            await Until(() => Page is MapPage && Map.Pins.Single().Position.Equals(new Position(25.2011, 55.2728)));
+            await Ui(() => Platform.BackButton());
+            await Until(() => Page is DashboardPage);
+            await Tap("HPL");
+            await Until(() => Page is MapPage);
+            Assert.Equal(new Position(25.2164, 55.2614), await Ui(() => Map.Pins.Single().Position));
             NoCrashReport();
         }
 
@@ -150,16 +173,18 @@ namespace DrariRix.Tests
             await Until(() => Screen.Find<Label>("StudentName").Text == "Omar Khalid Al Mansoori", 15);
         }
 
-        //Incomplete profile: the warning leads to ParentProfilePage; no trip now: no tracking; no notification point: the prompt leads to its settings.
+        //Incomplete profile: the warning leads to ParentProfilePage; no trip now: the school on the map (also where decimals are written with a comma), no tracking; no notification point: the prompt leads to its settings.
         [Fact]
         public async Task IncompleteProfileWarnsAndMissingNotificationPointPrompts()
         {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fr-FR");
             await Start("971559876543");
 
             await Answer("profile information is not complete", "Update Now");
             await Until(() => Page is ParentProfilePage);
             await Ui(() => Platform.BackButton());
             await StartOnDashboard("Arjun Sharma");
+            Assert.Equal(new Position(25.2138, 55.4152), await Ui(() => Map.CameraPosition.Target));
 
             await Tap("Track Bus");
             await Answer("not registered for the particular trip");

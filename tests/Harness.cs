@@ -57,6 +57,7 @@ namespace DrariRix.Tests
         {
             server.Kill(true);
             server.WaitForExit();
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
         }
 
         //The last one-time code that the server sent by SMS.

@@ -177,7 +177,8 @@ namespace DrariRix.Tests
             try
             {
                 await Start(Parent);
-                await Menu(6);
+                //Social picked before the company's answer: nothing to show yet.
+                Assert.True(await Ui(() => { OpenMenu(6); Screen.Pick("PageSelector", 2); return View<View>("NoInfoView").IsVisible; }));
                 await Until(() => Page is AboutPage && Rows("AboutView").Count == 3 && View<AbsoluteLayout>("BannerView").IsVisible);
 
                 Assert.False(await Ui(() => View<AbsoluteLayout>("HeaderView").IsVisible));

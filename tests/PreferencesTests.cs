@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
@@ -100,9 +101,11 @@ namespace DrariRix.Tests
             Assert.Equal("OFF", (string)login["settings"]["hpickuppref"]);
         }
 
+        //Also where decimals are written with a comma.
         [Fact]
         public async Task NotificationPointSetFromDashboardPrompt()
         {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fr-FR");
             await Start("971559876543");
             Geolocation.DeviceLocation = new Location(25.23, 55.4);
             await Answer("profile information is not complete", "Skip");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using DrariRix.Host;
@@ -67,6 +68,9 @@ namespace DrariRix.Tests
             await Ui(() => Screen.Find<Switch>("VerifyOption").IsToggled = true);
             await Tap("ProceedBtn");
             await Answer("saved successfully");
+            await Ui(() => Platform.BackButton());
+            await Until(() => Page is DashboardPage);
+            Assert.Empty(Platform.Alerts);
 
             var parent = (await Profile("102", "mother"))["parent"];
             Assert.Equal(new[] { "priya.sharma@mail.example", "Villa 3, Street 8, Mirdif", "25.2191", "55.4236", "971559876543" },
@@ -104,10 +108,11 @@ namespace DrariRix.Tests
             await Until(() => Page is DashboardPage);
         }
 
-        //Opens at the stored point; zoom buttons and map types; moving the map and confirming sets the profile's new point.
+        //Opens at the stored point; zoom buttons and map types; moving the map and confirming sets the profile's new point, also where decimals are written with a comma.
         [Fact]
         public async Task PickupPointChosenOnMap()
         {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fr-FR");
             await StartOnFathersProfile();
             Assert.Equal(new[] { "Done", "View" }, await Ui(() => new[] { Screen.Find<Label>("LocationStatus").Text, Screen.Find<Button>("SetLocationBtn").Text }));
 
@@ -154,6 +159,8 @@ namespace DrariRix.Tests
                     Screen.Pick("InfoView", item);
                     Screen.Pick("DataPicker", 2);
                 }
+                Screen.Pick("InfoView", 4);
+                Screen.Pick("DataPicker", -1); //closed with no choice
                 Screen.Pick("InfoView", 6);
             });
             await Until(() => Page is CountryView);
@@ -165,6 +172,17 @@ namespace DrariRix.Tests
             var child = (await Profile("101", "father"))["child"][0];
             Assert.Equal(new[] { "2015-04-20", "B+", "Hindu", "IND" }, new[] { "dob", "blood_group", "religion", "nationlity" }.Select(key => (string)child[key]));
             NoCrashReport();
+        }
+    }
+
+    //A coordinate with "0.0" in it is a place; only zeros are none.
+    public class LocationRuleTests
+    {
+        [Fact]
+        public void OnlyZeroCoordinatesAreNoLocation()
+        {
+            Assert.True(DrariRix.Helpers.Helpers.IsLocationAvailable("10.0512,76.2673"));
+            Assert.False(DrariRix.Helpers.Helpers.IsLocationAvailable("0.000000,0.000000"));
         }
     }
 }

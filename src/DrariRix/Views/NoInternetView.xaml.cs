@@ -96,6 +96,10 @@ namespace DrariRix.Views
             catch (Exception e)
             {
                 Crashes.TrackError(e, Helpers.Helpers.GetCrashInfoDictionary("DisplayInfo()", "Error Occurred on No Internet View.", e.Message, "NoInternetView"));
+                _isAlreadyChecking = false;
+                IsBusy = false;
+                pgb.IsRunning = false;
+                Retry.IsEnabled = true;
             }
         }
         private void Retry_Clicked(object sender, EventArgs e)

@@ -120,7 +120,7 @@ namespace DrariRix.Pages.Maps
             bool answer = await DisplayAlert("Alert", "Please confirm that you want to save selected location as automatic notification point?", "Yes I confirm", "Let me change");
             if (answer)
             {
-                SaveUserLocation(circle.Center.Latitude.ToString(), circle.Center.Longitude.ToString(), distance.ToString());
+                SaveUserLocation(circle.Center.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture), circle.Center.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture), distance.ToString());
             }
         }
 
@@ -219,7 +219,7 @@ namespace DrariRix.Pages.Maps
         {
             try
             {
-                if (Helpers.Helpers.IsLocationAvailable(App.UserLocation.Details.GeoPoints))
+                if (Helpers.Helpers.IsLocationAvailable(App.UserLocation?.Details?.GeoPoints))
                 {
                     Location = App.UserLocation.Details.GeoPoints;
                 }
@@ -234,8 +234,8 @@ namespace DrariRix.Pages.Maps
                 }
                 else
                 {
-                    Latitude = double.Parse(Location.Split(',').ElementAt(0));
-                    Longitude = double.Parse(Location.Split(',').ElementAt(1));
+                    Latitude = double.Parse(Location.Split(',').ElementAt(0), System.Globalization.CultureInfo.InvariantCulture);
+                    Longitude = double.Parse(Location.Split(',').ElementAt(1), System.Globalization.CultureInfo.InvariantCulture);
                     GMap.InitialCameraUpdate = Xamarin.Forms.GoogleMaps.CameraUpdateFactory.NewPositionZoom(new Xamarin.Forms.GoogleMaps.Position(Latitude, Longitude), 17);
                     circle.FillColor = Color.FromRgba(17, 191, 40, 100);
                     circle.StrokeColor = Color.DarkGreen;

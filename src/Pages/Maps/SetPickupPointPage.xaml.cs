@@ -128,7 +128,7 @@ namespace DrariRix.Pages.Maps
         {
             if (e.Position != null)
             {
-                NewLocation = $"{e.Position.Target.Latitude},{e.Position.Target.Longitude}";
+                NewLocation = FormattableString.Invariant($"{e.Position.Target.Latitude},{e.Position.Target.Longitude}");
             }
         }
 
@@ -143,8 +143,8 @@ namespace DrariRix.Pages.Maps
                 await DisplayAlert("Alert", "Unable to get location.", "OK");
                 return;
             }
-            Latitude = double.Parse(Location?.Split(',').ElementAt(0));
-            Longitude = double.Parse(Location?.Split(',').ElementAt(1));
+            Latitude = double.Parse(Location?.Split(',').ElementAt(0), System.Globalization.CultureInfo.InvariantCulture);
+            Longitude = double.Parse(Location?.Split(',').ElementAt(1), System.Globalization.CultureInfo.InvariantCulture);
             GMap.InitialCameraUpdate = CameraUpdateFactory.NewPositionZoom(new Position(Latitude, Longitude), 17);
             await GMap.AnimateCamera(CameraUpdateFactory.NewPositionZoom(new Position(Latitude, Longitude), 17));
         }

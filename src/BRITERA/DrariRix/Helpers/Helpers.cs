@@ -121,7 +121,7 @@ namespace DrariRix.Helpers
         //Validate the geo location received.
         public static bool IsLocationAvailable(string location)
         {
-            if (!DataValidators.IsValid(location) || location.Contains("0.0") || location.Equals(",") || location.Equals("0,0") || location.Equals("0.0,0.0"))
+            if (!DataValidators.IsValid(location) || location.Split(',').Any(point => point.Trim().Trim('0').Equals(".")) || location.Equals(",") || location.Equals("0,0") || location.Equals("0.0,0.0"))
                 return false;
 
             return IsLocationParseable(location);
@@ -139,8 +139,8 @@ namespace DrariRix.Helpers
                 if (geoPoints.Length != 2)
                     return false;
 
-                double.Parse(geoPoints.ElementAt(0));
-                double.Parse(geoPoints.ElementAt(1));
+                double.Parse(geoPoints.ElementAt(0), System.Globalization.CultureInfo.InvariantCulture);
+                double.Parse(geoPoints.ElementAt(1), System.Globalization.CultureInfo.InvariantCulture);
 
                 return true;
             }

@@ -266,7 +266,7 @@ namespace DrariRix.Pages.About
                 case 2:
                     AboutView.IsVisible = false;
                     LocateView.IsVisible = false;
-                    if (companyData.SocialMedia.Count > 0)
+                    if (companyData?.SocialMedia?.Count > 0)
                     {
                         SocialView.IsVisible = true;
                         NoInfoView.IsVisible = false;
@@ -321,8 +321,8 @@ namespace DrariRix.Pages.About
 
         private void LoadMaps()
         {
-            var Latitude = double.Parse(Location.Split(',').ElementAt(0));
-            var Longitude = double.Parse(Location.Split(',').ElementAt(1));
+            var Latitude = double.Parse(Location.Split(',').ElementAt(0), System.Globalization.CultureInfo.InvariantCulture);
+            var Longitude = double.Parse(Location.Split(',').ElementAt(1), System.Globalization.CultureInfo.InvariantCulture);
             Map.InitialCameraUpdate = CameraUpdateFactory.NewPositionZoom(new Position(Latitude, Longitude), 15);
 
             var circle = new Circle

@@ -189,6 +189,13 @@ namespace DrariRix.Pages.Profile
                             return;
                         }
 
+                        _parent.Name = Name.Text;
+                        _parent.Phone = $"{PhoneCC.Text.Replace("+","")}{Phone.Text}";
+                        _parent.Email = Email.Text;
+                        _parent.Address = Address.Text;
+                        _parent.Latitude = Location.Split(',').ElementAt(0);
+                        _parent.Longitude = Location.Split(',').ElementAt(1);
+                        CheckChanges();
                         await DisplayAlert($"{AppResources.AlertHeadingText}", "Profile has been saved successfully.", $"{AppResources.OK}");
                     }
                     catch (Exception ex)

@@ -125,7 +125,7 @@ namespace DrariRix.Pages.Dashboard
             if (string.IsNullOrEmpty(ActiveChild.Mode) && Helpers.Helpers.IsLocationAvailable(ActiveChild.UnitLocation))
             {
                 string[] Coordinates = ActiveChild.UnitLocation.Split(',');
-                Map.MoveCamera(CameraUpdateFactory.NewPositionZoom(new Position(double.Parse(Coordinates.ElementAt(0)), double.Parse(Coordinates.ElementAt(1))), 10));
+                Map.MoveCamera(CameraUpdateFactory.NewPositionZoom(new Position(double.Parse(Coordinates.ElementAt(0), System.Globalization.CultureInfo.InvariantCulture), double.Parse(Coordinates.ElementAt(1), System.Globalization.CultureInfo.InvariantCulture)), 10));
                 Analytics.TrackEvent("Showing Unit Location because bus is not logged in.");
             }
             #endregion
@@ -206,8 +206,8 @@ namespace DrariRix.Pages.Dashboard
             if (data?.FleetInfo?.Count == 0 || Helpers.Helpers.IsLocationAvailable($"{data?.FleetInfo?.ElementAt(0)?.Latitude},{data?.FleetInfo?.ElementAt(0)?.Longitude}") is false)
                 return;
 
-            Latitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Latitude);
-            Longitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Longitude);
+            Latitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Latitude, System.Globalization.CultureInfo.InvariantCulture);
+            Longitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Longitude, System.Globalization.CultureInfo.InvariantCulture);
 
             if ($"{Latitude},{Longitude}".Equals(Location))
                 return;

@@ -49,11 +49,11 @@ namespace DrariRix.Pages.Profile
                 PickerPopup.IsVisible = false;
                 if (PickerPopupTitle.Text.Equals("Choose Religion:"))
                 {
-                    child.Religion = DataPicker.SelectedItem?.ToString();
+                    child.Religion = DataPicker.SelectedItem?.ToString() ?? child.Religion;
                 }
                 else
                 {
-                    child.BloodGroup = DataPicker.SelectedItem?.ToString();
+                    child.BloodGroup = DataPicker.SelectedItem?.ToString() ?? child.BloodGroup;
                 }
                 LoadProfile();
             };

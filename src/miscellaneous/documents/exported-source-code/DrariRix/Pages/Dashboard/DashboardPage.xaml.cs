@@ -397,7 +397,7 @@ namespace DrariRix.Pages.Dashboard
 
             if (ActiveChild.Mode.ToLower().Equals("hometoschool"))
             {
-                if (busData.StudentStatus.ToLower().Equals("error") || ActiveChild.MorningDropStatus.Equals("2") || ActiveChild.MorningPickStatus.Equals("3") || ActiveChild.MorningDropStatus.Equals("5"))
+                if (busData?.StudentStatus?.ToLower() == "error" || ActiveChild.MorningDropStatus == "2" || ActiveChild.MorningPickStatus == "3" || ActiveChild.MorningDropStatus == "5")
                 {
                     await DisplayAlert("Tracking not available", "This child is either not picked up or already dropped off by the bus.", AppResources.OK);
                     return;
@@ -406,7 +406,7 @@ namespace DrariRix.Pages.Dashboard
 
             if (ActiveChild.Mode.ToLower().Equals("schooltohome"))
             {
-                if (busData.StudentStatus.ToLower().Equals("error") || ActiveChild.AfternoonDropStatus.Equals("2") || ActiveChild.AfterNoonPickStatus.Equals("3") || ActiveChild.AfternoonDropStatus.Equals("5"))
+                if (busData?.StudentStatus?.ToLower() == "error" || ActiveChild.AfternoonDropStatus == "2" || ActiveChild.AfterNoonPickStatus == "3" || ActiveChild.AfternoonDropStatus == "5")
                 {
                     await DisplayAlert("Tracking not available", "This child is either not picked up or already dropped off by the bus.", AppResources.OK);
                     return;

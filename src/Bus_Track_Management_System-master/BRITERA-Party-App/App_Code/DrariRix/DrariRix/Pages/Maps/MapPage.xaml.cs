@@ -58,8 +58,8 @@ namespace DrariRix.Pages.Maps
 		}
 		void LoadMaps()
         {
-			Latitude = double.Parse(Location?.Split(',')?.ElementAt(0));
-			Longitude = double.Parse(Location?.Split(',')?.ElementAt(1));
+			Latitude = double.Parse(Location?.Split(',')?.ElementAt(0), System.Globalization.CultureInfo.InvariantCulture);
+			Longitude = double.Parse(Location?.Split(',')?.ElementAt(1), System.Globalization.CultureInfo.InvariantCulture);
 
 			Map.InitialCameraUpdate = CameraUpdateFactory.NewPositionZoom (new Position (Latitude, Longitude), 15);
 
@@ -195,7 +195,7 @@ namespace DrariRix.Pages.Maps
 									if (busData?.FleetInfo?.Count > 0 && Helpers.Helpers.IsLocationAvailable(busData?.FleetInfo?.ElementAt(0)?.Latitude + "," + busData?.FleetInfo?.ElementAt(0)?.Longitude))
 									{
 										await Map.MoveCamera(CameraUpdateFactory.NewPositionZoom
-											(new Position(double.Parse(busData?.FleetInfo?.ElementAt(0)?.Latitude), double.Parse(busData?.FleetInfo?.ElementAt(0)?.Longitude)),
+											(new Position(double.Parse(busData?.FleetInfo?.ElementAt(0)?.Latitude, System.Globalization.CultureInfo.InvariantCulture), double.Parse(busData?.FleetInfo?.ElementAt(0)?.Longitude, System.Globalization.CultureInfo.InvariantCulture)),
 												16));
 									}
 								});
@@ -262,8 +262,8 @@ namespace DrariRix.Pages.Maps
 			{
 				return;
             }
-			Latitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Latitude);
-			Longitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Longitude);
+			Latitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Latitude, System.Globalization.CultureInfo.InvariantCulture);
+			Longitude = double.Parse(data?.FleetInfo?.ElementAt(0)?.Longitude, System.Globalization.CultureInfo.InvariantCulture);
 
 			if (string.Format("{0},{1}", Latitude, Longitude).Equals(Location))
 				return;
