@@ -24,7 +24,9 @@ namespace DrariRix.Models
 
         public string Name { get; set; }
         public string Religion { get; set; }
-        public string Nationlity { get; set; }
+
+        [JsonProperty("nationlity")]
+        public string Nationality { get; set; }
         public string Transport { get; set; }
 
         [JsonProperty("checkout_Allow")]
@@ -64,7 +66,7 @@ namespace DrariRix.Models
         public string MorningDropTime { get; set; }
 
         [JsonProperty("afternoon_pick_status")]
-        public string AfterNoonPickStatus { get; set; }
+        public string AfternoonPickStatus { get; set; }
 
         [JsonProperty("afternoon_pick_time")]
         public string AfternoonPickTime { get; set; }

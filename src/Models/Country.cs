@@ -32,7 +32,7 @@ namespace DrariRix.Models
         [JsonProperty("subdivision")]
         public string SubDivision { get; set; }
         [JsonProperty("subdivision2")]
-        public object SubDivison { get; set; }
+        public object SubDivision2 { get; set; }
     }
 
     public class Country

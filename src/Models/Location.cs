@@ -21,7 +21,7 @@ namespace DrariRix.Models
         public string ApprovalDate { get; set; }
 
         [JsonProperty("last_updated_time")]
-        public string LastUpatedAt { get; set; }
+        public string LastUpdatedAt { get; set; }
     }
 
     public class UserLocation : Response

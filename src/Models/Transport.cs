@@ -28,13 +28,13 @@ namespace DrariRix.Models
         public string MorningAttendantNumber { get; set; }
 
         [JsonProperty("after_attender_number")]
-        public string AfternoonAttenantNumber { get; set; }
+        public string AfternoonAttendantNumber { get; set; }
 
         [JsonProperty("morning_driver_number")]
         public string MorningDriverNumber { get; set; }
 
         [JsonProperty("after_driver_number")]
-        public string AfterDriverNumber { get; set; }
+        public string AfternoonDriverNumber { get; set; }
 
         [JsonProperty("after_driver_name")]
         public string AfternoonDriverName { get; set; }

@@ -248,18 +248,18 @@ namespace DrariRix.Pages.Dashboard
                 }
             }
 
-            if (string.IsNullOrEmpty(ActiveChild.AfterNoonPickStatus) || ActiveChild.AfterNoonPickStatus.Equals("0"))
+            if (string.IsNullOrEmpty(ActiveChild.AfternoonPickStatus) || ActiveChild.AfternoonPickStatus.Equals("0"))
             {
                 SPT.Text = "Not Marked";
                 HDT.Text = "Not Marked";
             }
-            else if (ActiveChild.AfterNoonPickStatus.Equals("3"))
+            else if (ActiveChild.AfternoonPickStatus.Equals("3"))
             {
                 SPT.Text = "Not Picked";
                 HDT.Text = "Not Dropped";
                 SPL.IsVisible = true;
             }
-            else if (ActiveChild.AfterNoonPickStatus.Equals("1"))
+            else if (ActiveChild.AfternoonPickStatus.Equals("1"))
             {
                 SPT.Text = ActiveChild.AfternoonPickTime;
                 SPL.IsVisible = true;
@@ -347,9 +347,9 @@ namespace DrariRix.Pages.Dashboard
                     return;
                 }
 
-                var status = ActiveChild.AfterNoonPickStatus.Equals("3") ? "Marked NOT " : string.Empty;
+                var status = ActiveChild.AfternoonPickStatus.Equals("3") ? "Marked NOT " : string.Empty;
 
-                MapPage mapPage = new MapPage(ActiveChild.SchoolPickLocation, ActiveChild.Name, status + "Picked from School at " + ActiveChild.AfternoonPickTime, ActiveChild.AfterNoonPickStatus);
+                MapPage mapPage = new MapPage(ActiveChild.SchoolPickLocation, ActiveChild.Name, status + "Picked from School at " + ActiveChild.AfternoonPickTime, ActiveChild.AfternoonPickStatus);
                 await Navigation.PushAsync(mapPage);
                 return;
             }
@@ -406,7 +406,7 @@ namespace DrariRix.Pages.Dashboard
 
             if (ActiveChild.Mode.ToLower().Equals("schooltohome"))
             {
-                if (busData?.StudentStatus?.ToLower() == "error" || ActiveChild.AfternoonDropStatus == "2" || ActiveChild.AfterNoonPickStatus == "3" || ActiveChild.AfternoonDropStatus == "5")
+                if (busData?.StudentStatus?.ToLower() == "error" || ActiveChild.AfternoonDropStatus == "2" || ActiveChild.AfternoonPickStatus == "3" || ActiveChild.AfternoonDropStatus == "5")
                 {
                     await DisplayAlert("Tracking not available", "This child is either not picked up or already dropped off by the bus.", AppResources.OK);
                     return;

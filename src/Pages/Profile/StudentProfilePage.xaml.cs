@@ -78,8 +78,8 @@ namespace DrariRix.Pages.Profile
         {
             Analytics.TrackEvent("Displaying Child Information.");
             string gender = GetGender(child.Sex);
-            string nationality = child.Nationlity.GetValidString();
-            if (child.Nationlity.GetValidString().Length == 2)
+            string nationality = child.Nationality.GetValidString();
+            if (child.Nationality.GetValidString().Length == 2)
             {
                 nationality = Helpers.Helpers.GetCountries().List.FirstOrDefault(x => x.AlphaCode.Equals(nationality))?.NativeName;
             }
@@ -238,7 +238,7 @@ namespace DrariRix.Pages.Profile
                         };
                         CountriesDialog.Country_Selected += (country) =>
                         {
-                            child.Nationlity = country.AlphaCode;
+                            child.Nationality = country.AlphaCode;
                             LoadProfile();
                         };
                         NavigationPage CountriesPage = new NavigationPage(CountriesDialog)
@@ -301,7 +301,7 @@ namespace DrariRix.Pages.Profile
                 };
                 await Service.GetData($"{Constant.ServiceURL}student_profile_update",
                     new Dictionary<string, string> { { "student_id", child.StudentId  },
-                        { "name", child.Name }, {"religion", child.Religion }, {"nationality", child.Nationlity }, { "sex", child.Sex }, { "dob", child.Dob }, { "blood_group", child.BloodGroup } },
+                        { "name", child.Name }, {"religion", child.Religion }, {"nationality", child.Nationality }, { "sex", child.Sex }, { "dob", child.Dob }, { "blood_group", child.BloodGroup } },
                     HttpMethod.Post);
             }
             catch (Exception ex)

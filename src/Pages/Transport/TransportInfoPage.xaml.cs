@@ -215,12 +215,12 @@ namespace DrariRix.Pages.Transport
             }
             if (item.Id.Equals(7))
             {
-                Helpers.Helpers.MakeCall($"+{TransportData.TransportInfo.AfternoonAttenantNumber}");
+                Helpers.Helpers.MakeCall($"+{TransportData.TransportInfo.AfternoonAttendantNumber}");
                 return;
             }
             if (item.Id.Equals(8))
             {
-                Helpers.Helpers.MakeCall($"+{TransportData.TransportInfo.AfterDriverNumber}");
+                Helpers.Helpers.MakeCall($"+{TransportData.TransportInfo.AfternoonDriverNumber}");
                 return;
             }
         }
