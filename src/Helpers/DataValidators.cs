@@ -14,7 +14,7 @@ namespace DrariRix.Helpers
             {
                 if (IsValid(email))
                 {
-                    var addr = new System.Net.Mail.MailAddress(email);
+                    _ = new MailAddress(email);
                     return true;
                 }
 

@@ -95,14 +95,14 @@ namespace DrariRix.Helpers
             var fromLongitudeInRadians = DegreesToRadians(fromLongitude);
             var toLatitudeInRadians = DegreesToRadians(toLatitude);
             var toLongitudeInRadians = DegreesToRadians(toLongitude);
-            var headingInRaidans = RadiansToDegrees(Math.Atan2(Math.Sin(toLongitudeInRadians - fromLongitudeInRadians) * Math.Cos(toLatitudeInRadians), Math.Cos(fromLatitudeInRadians) * Math.Sin(toLatitudeInRadians) - Math.Sin(fromLatitudeInRadians) * Math.Cos(toLatitudeInRadians) * Math.Cos(toLongitudeInRadians - fromLongitudeInRadians)));
-            if (headingInRaidans >= 0)
+            var headingInDegrees = RadiansToDegrees(Math.Atan2(Math.Sin(toLongitudeInRadians - fromLongitudeInRadians) * Math.Cos(toLatitudeInRadians), Math.Cos(fromLatitudeInRadians) * Math.Sin(toLatitudeInRadians) - Math.Sin(fromLatitudeInRadians) * Math.Cos(toLatitudeInRadians) * Math.Cos(toLongitudeInRadians - fromLongitudeInRadians)));
+            if (headingInDegrees >= 0)
             {
-                return headingInRaidans;
+                return headingInDegrees;
             }
             else
             {
-                return 360 + headingInRaidans;
+                return 360 + headingInDegrees;
             }
         }
 
@@ -187,8 +187,8 @@ namespace DrariRix.Helpers
             if (!DataValidators.IsValid(date) || date.Equals("0000-00-00") || date.Equals("0000-00-00 00:00:00"))
                 return "Not Available";
 
-            var acutalDate = date.Split('-');
-            return $"{ GetFullMonth(int.Parse(acutalDate.ElementAt(1))) } { acutalDate.ElementAt(2) }, { acutalDate.ElementAt(0) }";
+            var actualDate = date.Split('-');
+            return $"{ GetFullMonth(int.Parse(actualDate.ElementAt(1))) } { actualDate.ElementAt(2) }, { actualDate.ElementAt(0) }";
         }
 
         //Method to bring month with date
@@ -197,11 +197,11 @@ namespace DrariRix.Helpers
             if (!DataValidators.IsValid(date) || date.Equals("0000-00-00") || date.Equals("0000-00-00 00:00:00"))
                 return "Not Available";
 
-            var acutalDate = date.Split('-');
+            var actualDate = date.Split('-');
             if (IsShortMonth)
-                return $"{ GetShortMonth(int.Parse(acutalDate.ElementAt(1))) } { acutalDate.ElementAt(2) }, { acutalDate.ElementAt(0) }";
+                return $"{ GetShortMonth(int.Parse(actualDate.ElementAt(1))) } { actualDate.ElementAt(2) }, { actualDate.ElementAt(0) }";
             else
-                return $"{ GetFullMonth(int.Parse(acutalDate.ElementAt(1))) } { acutalDate.ElementAt(2) }, { acutalDate.ElementAt(0) }";
+                return $"{ GetFullMonth(int.Parse(actualDate.ElementAt(1))) } { actualDate.ElementAt(2) }, { actualDate.ElementAt(0) }";
         }
 
         //Animation to fade in/out a View
@@ -261,14 +261,14 @@ namespace DrariRix.Helpers
         }
 
         //Method to form a simple Dictionary for Crashes class of AppCenter.
-        internal static Dictionary<string, string> GetCrashInfoDictionary(string method, string message, string ex, string cn)
+        internal static Dictionary<string, string> GetCrashInfoDictionary(string method, string message, string ex, string className)
         {
             return new Dictionary<string, string>
             {
                 { "method", method },
                 { "message", message },
                 { "ex", ex },
-                { "class", cn }
+                { "class", className }
             };
         }
 
