@@ -37,22 +37,22 @@ namespace DrariRix.Views
             profile = Helpers.Helpers.GetProfile();
             for (int i = 0; i < profile.Child.Count; i++)
             {
-                Child c = profile.Child.ElementAt(i);
-                ImageSource source = ImageSource.FromStream(() => { return new System.IO.MemoryStream(DependencyService.Get<IFileManager>(DependencyFetchTarget.GlobalInstance).LoadBytesFromFile("s" + c.Image)); });
-                Grid s = new Grid()
+                Child child = profile.Child.ElementAt(i);
+                ImageSource source = ImageSource.FromStream(() => { return new System.IO.MemoryStream(DependencyService.Get<IFileManager>(DependencyFetchTarget.GlobalInstance).LoadBytesFromFile("s" + child.Image)); });
+                Grid item = new Grid()
                 {
                     BackgroundColor = Color.Transparent,
 
                     Margin = new Thickness(0, 0, 0, 2)
                 };
-                CB btn = new CB()
+                ChildButton btn = new ChildButton()
                 {
                     BackgroundColor = Color.Transparent,
                     Text = string.Empty,
                     TextColor = Color.Transparent,
                     HorizontalOptions = LayoutOptions.Fill,
                     VerticalOptions = LayoutOptions.Fill,
-                    Tag = c,
+                    Tag = child,
                     SelectedIndex = i,
                     BorderColor = Color.Transparent,
                     BorderWidth = 0,
@@ -72,9 +72,9 @@ namespace DrariRix.Views
                     Padding = new Thickness(0, 0, 0, 0)
                 };
 
-                if (source == null || c.Image.ToLower().Contains("user") || c.Image.ToLower().Contains("avatar"))
+                if (source == null || child.Image.ToLower().Contains("user") || child.Image.ToLower().Contains("avatar"))
                 {
-                    Label l = new Label
+                    Label initials = new Label
                     {
                         FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
                         FontAttributes = FontAttributes.Bold,
@@ -85,13 +85,13 @@ namespace DrariRix.Views
                         HorizontalTextAlignment = TextAlignment.Center
 
                     };
-                    if (string.IsNullOrEmpty(c.Name) || string.IsNullOrWhiteSpace(c.Name))
+                    if (string.IsNullOrEmpty(child.Name) || string.IsNullOrWhiteSpace(child.Name))
                     {
-                        l.Text = "N/A";
+                        initials.Text = "N/A";
                     }
                     else
                     {
-                        string name = c?.Name?.TrimStart()?.TrimEnd()?.Trim();
+                        string name = child?.Name?.TrimStart()?.TrimEnd()?.Trim();
                         string firstName = string.Empty;
                         string secondName = string.Empty;
                         string[] splitName = name?.Split(' ');
@@ -110,14 +110,14 @@ namespace DrariRix.Views
                         var second = secondName?.Length > 0 ? secondName.Substring(0, 1)?.ToUpper() : string.Empty;
                         if (string.IsNullOrEmpty(first) && string.IsNullOrEmpty(second))
                         {
-                            l.Text = "N/A";
+                            initials.Text = "N/A";
                         }
                         else
                         {
-                            l.Text = $"{first}{second}";
+                            initials.Text = $"{first}{second}";
                         }
                     }
-                    SelectFrame.Content = l;
+                    SelectFrame.Content = initials;
                 }
                 else
                 {
@@ -134,20 +134,20 @@ namespace DrariRix.Views
                     SelectFrame.Content = img;
                 }
 
-                s.Children.Add(SelectFrame);
-                s.Children.Add(btn);
-                Children.Add(s);
+                item.Children.Add(SelectFrame);
+                item.Children.Add(btn);
+                Children.Add(item);
             }
         }
 
         void Btn_Clicked(object sender, EventArgs e)
         {
-            CB btn = sender as CB;
+            ChildButton btn = sender as ChildButton;
             ChildSelected(btn.SelectedIndex);
         }
     }
 
-    class CB : Button
+    class ChildButton : Button
     {
         public Child Tag { get; set; }
         public int SelectedIndex { get; set; }

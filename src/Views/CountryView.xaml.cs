@@ -21,8 +21,8 @@ namespace DrariRix.Views
     {
         readonly Countries data;
 
-        public delegate void CountrySelectedHanlder(Country country);
-        public event CountrySelectedHanlder Country_Selected;
+        public delegate void CountrySelectedHandler(Country country);
+        public event CountrySelectedHandler Country_Selected;
 
         public CountryView()
         {

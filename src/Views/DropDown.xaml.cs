@@ -26,7 +26,7 @@ namespace DrariRix.Views
 			}
 		}
 
-		public event MenuClickedHanlder Menu_Clicked;
+		public event MenuClickedHandler Menu_Clicked;
 
 		public DropDown ()
 		{
@@ -38,6 +38,6 @@ namespace DrariRix.Views
 			Menu_Clicked?.Invoke();
 		}
 
-		public delegate void MenuClickedHanlder();
+		public delegate void MenuClickedHandler();
 	}
 }
