@@ -29,7 +29,7 @@ namespace DrariRix.Pages.About
         private int BannerIndex;
         private bool IsSliderRotationOn;
 
-        private string Location, Address, Title;
+        private string Location, Address, CompanyName;
 
         public AboutPage()
         {
@@ -169,7 +169,7 @@ namespace DrariRix.Pages.About
             }
 
             Location = companyData.CompanyInformation.Latitude + "," + companyData.CompanyInformation.Longitude;
-            Title = profile.Parent.CompanyName;
+            CompanyName = profile.Parent.CompanyName;
             Address = companyData.CompanyInformation.Address;
 
             ContactItems = new ObservableCollection<ListViewItem>
@@ -314,7 +314,7 @@ namespace DrariRix.Pages.About
 
         private async void TrackSchoolBtn_Clicked(object sender, EventArgs e)
         {
-            var mapsPage = new MapPage(Location, Title, Address, "1");
+            var mapsPage = new MapPage(Location, CompanyName, Address, "1");
             await Navigation.PushAsync(mapsPage, true);
             Analytics.TrackEvent("Clicked to Open Company Location Map.");
         }
@@ -338,7 +338,7 @@ namespace DrariRix.Pages.About
 
             var pin = new Pin()
             {
-                Label = Title,
+                Label = CompanyName,
                 Address = Address,
                 Position = new Position(Latitude, Longitude),
                 Flat = true,

@@ -25,7 +25,7 @@ namespace DrariRix.Pages.Maps
 		string Status;
 		string StudentId;
 		string TripWay;
-		string Title;
+		string PinLabel;
 		bool IsInitialized;
 		bool IsAutoMoveCamera;
 
@@ -40,15 +40,15 @@ namespace DrariRix.Pages.Maps
 		double Latitude;
 		double Longitude;
 
-		public MapPage (string loc, string title, string details, string status)
+		public MapPage (string location, string title, string details, string status)
 		{
 			IsKeepRunning = true;
 
 			InitializeComponent ();
 			Analytics.TrackEvent("Load Map to see child's pick/drop/company location.");
-			Location = loc;
+			Location = location;
 			Details = details;
-			Title = title;
+			PinLabel = title;
 			Status = status;
 			IsInitialized = false;
 
@@ -82,7 +82,7 @@ namespace DrariRix.Pages.Maps
 
 			var pin = new Pin
 			{
-				Label = Title,
+				Label = PinLabel,
 				Address = Details,
 				Position = new Position (Latitude, Longitude),
 				Flat = true,
@@ -100,7 +100,7 @@ namespace DrariRix.Pages.Maps
 			Map.Pins.Add (pin);
 		}
 
-		public MapPage(string title, string sid, string way)
+		public MapPage(string title, string studentId, string tripWay)
 		{
 			IsKeepRunning = true;
 
@@ -120,16 +120,16 @@ namespace DrariRix.Pages.Maps
 
 			Location = string.Empty;
 			Details = string.Empty;
-			Title = title;
+			PinLabel = title;
 			Status = string.Empty;
-			TripWay = way;
-			StudentId = sid;
+			TripWay = tripWay;
+			StudentId = studentId;
 
 			base.Title = $"{title?.Split(' ')?.ElementAt(0)}'s Bus";
 
 			BusPin = new Pin
 			{
-				Label = Title,
+				Label = PinLabel,
 				Anchor = new Point(0.5, 0.5),
 				Icon = BitmapDescriptorFactory.FromStream(Helpers.Helpers.GetFileFromResource("Images/Assets/track-bus.png")),
 				Flat = true
@@ -282,7 +282,7 @@ namespace DrariRix.Pages.Maps
 			}
 
 			BusPin.Position = new Position(Latitude, Longitude);
-			BusPin.Label = Title;
+			BusPin.Label = PinLabel;
 			BusPin.Address = $"Last Updated: {data?.FleetInfo?.ElementAt(0)?.Time}";
 
 			PreviousLatitude = Latitude;
