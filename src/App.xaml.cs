@@ -273,30 +273,30 @@ namespace DrariRix
         {
             try
             {
-                IStoreReview csr = CrossStoreReview.Current;
-                if (Device.RuntimePlatform == "Android")
+                IStoreReview storeReview = CrossStoreReview.Current;
+                if (Device.RuntimePlatform == Device.Android)
                 {
                     if (await MainPage.DisplayAlert(AppResources.ApplicationTitle, "Enjoying BRITERA Parent App?", "Rate Now", "Later"))
                     {
                         // Make it easier to rate your app
-                        csr.OpenStoreReviewPage(Constant.PlayStoreId);
+                        storeReview.OpenStoreReviewPage(Constant.PlayStoreId);
                     }
                 }
-                else if (Device.RuntimePlatform == "iOS")
+                else if (Device.RuntimePlatform == Device.iOS)
                 {
                     var version = CrossDeviceInfo.Current.VersionNumber;
 
                     if (version?.Major > 10
                         || (version?.Major == 10 && version?.Minor >= 3))
                     {
-                        csr.RequestReview();
+                        storeReview.RequestReview();
                     }
                     else
                     {
                         if (await MainPage.DisplayAlert(AppResources.ApplicationTitle, "Enjoying BRITERA Parent App?", "Rate Now", "Later"))
                         {
                             // Make it easier to rate your app
-                            csr.OpenStoreReviewPage(Constant.AppleStoreId);
+                            storeReview.OpenStoreReviewPage(Constant.AppleStoreId);
                         }
                     }
                 }

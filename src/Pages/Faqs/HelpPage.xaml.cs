@@ -38,12 +38,12 @@ namespace DrariRix.Pages.Faqs
                 DependencyService.Get<IUserInterface>().SetStatusBar(Palette.MainTheme, true);
 
                 Title = "FAQs";
-                ToolbarItem ti = new ToolbarItem()
+                ToolbarItem backButton = new ToolbarItem()
                 {
                     Text = "Back"
                 };
-                ti.Clicked += (object sender, EventArgs e) => { Navigation.PopModalAsync(); };
-                ToolbarItems.Add(ti);
+                backButton.Clicked += (object sender, EventArgs e) => { Navigation.PopModalAsync(); };
+                ToolbarItems.Add(backButton);
             }
             SubmitBtn.Clicked += SubmitBtn_Clicked;
 
@@ -70,9 +70,9 @@ namespace DrariRix.Pages.Faqs
                 }
                 IsBusy = true;
                 UserDialogs.Instance.ShowLoading("Submitting ... ", MaskType.Gradient);
-                HttpServices v = new HttpServices();
+                HttpServices supportService = new HttpServices();
                 SubmitBtn.IsEnabled = false;
-                v.OnDataReceive += async (HttpServices s, HttpResponseMessage response, string message) =>
+                supportService.OnDataReceive += async (HttpServices s, HttpResponseMessage response, string message) =>
                 {
                     try
                     {
@@ -127,12 +127,12 @@ namespace DrariRix.Pages.Faqs
                     id = Helpers.Helpers.GetProfile().Parent.ParentId;
                 }
 
-                await v.GetData($"{Constant.ServiceURL}feedback", new Dictionary<string, string> {
+                await supportService.GetData($"{Constant.ServiceURL}feedback", new Dictionary<string, string> {
                     { "parent_id", id },
                     { "title", TitleField.Text },
                     { "email", EmailField.Text },
                     { "type", $"{TypePicker.SelectedItem}" },
-                    { "platform", Device.RuntimePlatform == "iOS" ? "Apple" : "Android" },
+                    { "platform", Device.RuntimePlatform == Device.iOS ? "Apple" : "Android" },
                     { "details", Details.Text },
                     { "device_info", GetDeviceData () }
                 }, HttpMethod.Post);
@@ -154,16 +154,16 @@ namespace DrariRix.Pages.Faqs
         {
             Analytics.TrackEvent("Loading FAQs from app cache.");
 
-            FAQs F = JsonConvert.DeserializeObject<FAQs>(IKVStorage.Load("faqs"));
+            FAQs faqs = JsonConvert.DeserializeObject<FAQs>(IKVStorage.Load("faqs"));
             ObservableCollection<Pair> items = new ObservableCollection<Pair>();
-            if (F.List.Count > 0)
+            if (faqs.List.Count > 0)
             {
-                foreach (var t in F.List)
+                foreach (var faq in faqs.List)
                 {
                     items.Add(new Pair()
                     {
-                        Key = $"Q: {t.Question}",
-                        Value = $"A: {t.Answer}"
+                        Key = $"Q: {faq.Question}",
+                        Value = $"A: {faq.Answer}"
                     });
                 }
             }
@@ -193,16 +193,16 @@ namespace DrariRix.Pages.Faqs
                         {
                             return;
                         }
-                        FAQs F = JsonConvert.DeserializeObject<FAQs>(data);
-                        if (F == null)
+                        FAQs faqs = JsonConvert.DeserializeObject<FAQs>(data);
+                        if (faqs == null)
                         {
                             return;
                         }
-                        if (!F.Status.ToLower().Equals("success"))
+                        if (!faqs.Status.ToLower().Equals("success"))
                         {
                             return;
                         }
-                        if (F.List == null)
+                        if (faqs.List == null)
                         {
                             return;
                         }
@@ -275,8 +275,8 @@ namespace DrariRix.Pages.Faqs
         {
             if(sender is ExtendedEntry)
             {
-                ExtendedEntry c = sender as ExtendedEntry;
-                if (c.StyleId.Equals("EF"))
+                ExtendedEntry entry = sender as ExtendedEntry;
+                if (entry.StyleId.Equals("EF"))
                 {
                     if (!DataValidators.IsValidEmail(EmailField.Text))
                     {
@@ -285,7 +285,7 @@ namespace DrariRix.Pages.Faqs
                     }
                     TypePicker.Focus();
                 }
-                else if (c.StyleId.Equals("TF"))
+                else if (entry.StyleId.Equals("TF"))
                 {
                     if (!DataValidators.IsValid(TitleField.Text))
                     {

@@ -71,36 +71,36 @@ namespace DrariRix.Pages.MainMenu
 				switch (item.Id)
 				{
 					case 0:
-						page = (Page)Activator.CreateInstance(typeof(DashboardPage));
+						page = new DashboardPage();
 						page.Title = "Dashboard";
 						page.Visual = VisualMarker.Material;
 						break;
 					case 1:
-						page = (Page)Activator.CreateInstance(typeof(ParentProfilePage));
+						page = new ParentProfilePage();
 						page.Title = "User Profile";
 						break;
 					case 2:
-						page = (Page)Activator.CreateInstance(typeof(TransportInfoPage));
+						page = new TransportInfoPage();
 						page.Title = "Transport Info";
 						break;
 					case 3:
-						page = (Page)Activator.CreateInstance(typeof(AttendancePage));
+						page = new AttendancePage();
 						page.Title = "Bus Attendance";
 						break;
 					case 4:
-						page = (Page)Activator.CreateInstance(typeof(NotificationPage));
+						page = new NotificationPage();
 						page.Title = "Notifications";
 						break;
 					case 5:
-						page = (Page)Activator.CreateInstance(typeof(AboutPage));
+						page = new AboutPage();
 						page.Title = "About Us";
 						break;
 					case 6:
-						page = (Page)Activator.CreateInstance(typeof(HelpPage));
+						page = new HelpPage();
 						page.Title = "Need Help?";
 						break;
 					case 7:
-						page = (Page)Activator.CreateInstance(typeof(SettingsPage));
+						page = new SettingsPage();
 						page.Title = "My Preferences";
 						break;
                     case 8:
@@ -113,7 +113,7 @@ namespace DrariRix.Pages.MainMenu
 						}
 						break;
                     case 9:
-						page = (Page)Activator.CreateInstance(typeof(NoticeboardPage));
+						page = new NoticeboardPage();
 						page.Title = "Noticeboard";
 						break;
 				}
@@ -136,14 +136,14 @@ namespace DrariRix.Pages.MainMenu
 			try
 			{
 				Analytics.TrackEvent("Logging Out from the Server.");
-				var dashboardResponse = Helpers.Helpers.GetProfile();
+				var profile = Helpers.Helpers.GetProfile();
 				IsBusy = true;
 				UserDialogs.Instance.ShowLoading("Logging Out ... ");
 				HttpServices httpServices = new HttpServices();
 				httpServices.OnDataReceive += LogoutService_OnDataReceive;
 				await httpServices.GetData(Constant.ServiceURL + "logout", new Dictionary<string, string>
 				{
-					{ "parent_id", dashboardResponse?.Parent?.ParentId },
+					{ "parent_id", profile?.Parent?.ParentId },
 					{ "uuid", DependencyService.Get<IDevice>().GetIdentifier() }
 				}, HttpMethod.Post);
 			}
