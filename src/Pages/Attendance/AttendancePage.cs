@@ -262,8 +262,8 @@ namespace DrariRix.Pages.Attendance
         private async void Handle_Clicked(object sender, EventArgs e)
         {
             Analytics.TrackEvent("Clicked Child Profile Button");
-            StudentProfilePage Spg = new StudentProfilePage(ActiveChild);
-            await Navigation.PushAsync(Spg, true);
+            StudentProfilePage StudentProfile = new StudentProfilePage(ActiveChild);
+            await Navigation.PushAsync(StudentProfile, true);
         }
 
         private async void Handle_ItemTapped(object sender, ItemTappedEventArgs e)
@@ -271,39 +271,39 @@ namespace DrariRix.Pages.Attendance
             Analytics.TrackEvent("Clicked Child Attendance History Item");
             GroupedAttendanceHistoryModel Group = e.Group as GroupedAttendanceHistoryModel;
             ListViewItem Item = e.Item as ListViewItem;
-            AttendanceHistory Att = AttendanceData.AttendanceHistory.FirstOrDefault(x => x.Date == Group.UnformattedDate);
+            AttendanceHistory Day = AttendanceData.AttendanceHistory.FirstOrDefault(x => x.Date == Group.UnformattedDate);
             switch (Item.Id)
             {
                 case 0:
-                    if (Helpers.Helpers.IsLocationAvailable(Att.HomePickLocation))
+                    if (Helpers.Helpers.IsLocationAvailable(Day.HomePickLocation))
                     {
-                        string StatusType = Att.HomePickStatus.Equals("3") ? "Marked NOT " : string.Empty;
-                        MapPage Map = new MapPage(Att.HomePickLocation, ActiveChild.Name, StatusType + "Picked from Home at " + Att.HomePickTime + " on " + Helpers.Helpers.GetFormattedDate(Att.Date, true), Att.HomePickStatus);
+                        string StatusType = Day.HomePickStatus.Equals("3") ? "Marked NOT " : string.Empty;
+                        MapPage Map = new MapPage(Day.HomePickLocation, ActiveChild.Name, StatusType + "Picked from Home at " + Day.HomePickTime + " on " + Helpers.Helpers.GetFormattedDate(Day.Date, true), Day.HomePickStatus);
                         await Navigation.PushAsync(Map, true);
                         return;
                     }
                     break;
                 case 1:
-                    if (Helpers.Helpers.IsLocationAvailable(Att.SchoolDropLocation))
+                    if (Helpers.Helpers.IsLocationAvailable(Day.SchoolDropLocation))
                     {
-                        MapPage Map = new MapPage(Att.SchoolDropLocation, ActiveChild.Name, "Dropped to School at " + Att.SchoolDropTime + " on " + Helpers.Helpers.GetFormattedDate(Att.Date, true), Att.SchoolDropStatus);
+                        MapPage Map = new MapPage(Day.SchoolDropLocation, ActiveChild.Name, "Dropped to School at " + Day.SchoolDropTime + " on " + Helpers.Helpers.GetFormattedDate(Day.Date, true), Day.SchoolDropStatus);
                         await Navigation.PushAsync(Map, true);
                         return;
                     }
                     break;
                 case 2:
-                    if (Helpers.Helpers.IsLocationAvailable(Att.SchoolPickLocation))
+                    if (Helpers.Helpers.IsLocationAvailable(Day.SchoolPickLocation))
                     {
-                        string StatusType = Att.SchoolPickStatus.Equals("3") ? "Marked NOT " : string.Empty;
-                        MapPage Map = new MapPage(Att.SchoolPickLocation, ActiveChild.Name, StatusType + "Picked from School at " + Att.SchoolPickTime + " on " + Helpers.Helpers.GetFormattedDate(Att.Date, true), Att.SchoolPickStatus);
+                        string StatusType = Day.SchoolPickStatus.Equals("3") ? "Marked NOT " : string.Empty;
+                        MapPage Map = new MapPage(Day.SchoolPickLocation, ActiveChild.Name, StatusType + "Picked from School at " + Day.SchoolPickTime + " on " + Helpers.Helpers.GetFormattedDate(Day.Date, true), Day.SchoolPickStatus);
                         await Navigation.PushAsync(Map, true);
                         return;
                     }
                     break;
                 case 3:
-                    if (Helpers.Helpers.IsLocationAvailable(Att.HomeDropLocation))
+                    if (Helpers.Helpers.IsLocationAvailable(Day.HomeDropLocation))
                     {
-                        MapPage Map = new MapPage(Att.HomeDropLocation, ActiveChild.Name, "Dropped to Home at " + Att.HomeDropTime + " on " + Helpers.Helpers.GetFormattedDate(Att.Date, true), Att.HomeDropStatus);
+                        MapPage Map = new MapPage(Day.HomeDropLocation, ActiveChild.Name, "Dropped to Home at " + Day.HomeDropTime + " on " + Helpers.Helpers.GetFormattedDate(Day.Date, true), Day.HomeDropStatus);
                         await Navigation.PushAsync(Map, true);
                         return;
                     }
@@ -315,16 +315,16 @@ namespace DrariRix.Pages.Attendance
         private void History_Clicked(object sender, EventArgs e)
         {
             Analytics.TrackEvent("Clicked History/Overview Toggle Button");
-            ToolbarItem Show = sender as ToolbarItem;
-            if (Show.Text.Equals("History"))
+            ToolbarItem Toggle = sender as ToolbarItem;
+            if (Toggle.Text.Equals("History"))
             {
-                Show.Text = "Overview";
+                Toggle.Text = "Overview";
                 AttendanceOverviewView.IsVisible = false;
                 AttendanceHistoryView.IsVisible = true;
             }
             else
             {
-                Show.Text = "History";
+                Toggle.Text = "History";
                 AttendanceOverviewView.IsVisible = true;
                 AttendanceHistoryView.IsVisible = false;
             }

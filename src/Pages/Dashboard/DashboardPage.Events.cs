@@ -192,8 +192,8 @@ namespace DrariRix.Pages.Dashboard
 
             if (ParentProfile.Child.Count > 0)
             {
-                int activeChild = int.Parse(IKVStorage.Load("child"));
-                ActiveChild = ParentProfile.Child.ElementAt(activeChild);
+                int activeChildIndex = int.Parse(IKVStorage.Load("child"));
+                ActiveChild = ParentProfile.Child.ElementAt(activeChildIndex);
                 LoadChild();
             }
         }

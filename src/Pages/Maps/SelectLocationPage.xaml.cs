@@ -47,7 +47,7 @@ namespace DrariRix.Pages.Maps
             Analytics.TrackEvent("Load Map to see child's pick/drop/company location.");
 
             var tap = new TapGestureRecognizer();
-            tap.Tapped += Tap_Tapped;
+            tap.Tapped += PinImage_Tapped;
             PinImage.GestureRecognizers.Add(tap);
 
             MapViewSwitch.ValueChanged += MapViewSwitch_ValueChanged;
@@ -128,12 +128,12 @@ namespace DrariRix.Pages.Maps
         {
             if (GMap != null)
             {
-                var zL = GMap.CameraPosition.Zoom;
-                if (zL > 10)
+                var currentZoomLevel = GMap.CameraPosition.Zoom;
+                if (currentZoomLevel > 10)
                 {
-                    zL--;
+                    currentZoomLevel--;
                 }
-                GMap.AnimateCamera(Xamarin.Forms.GoogleMaps.CameraUpdateFactory.NewPositionZoom(GMap.CameraPosition.Target, zL), null);
+                GMap.AnimateCamera(Xamarin.Forms.GoogleMaps.CameraUpdateFactory.NewPositionZoom(GMap.CameraPosition.Target, currentZoomLevel), null);
             }
         }
 
@@ -141,12 +141,12 @@ namespace DrariRix.Pages.Maps
         {
             if (GMap != null)
             {
-                var zL = GMap.CameraPosition.Zoom;
-                if (zL < 20)
+                var currentZoomLevel = GMap.CameraPosition.Zoom;
+                if (currentZoomLevel < 20)
                 {
-                    zL++;
+                    currentZoomLevel++;
                 }
-                GMap.AnimateCamera(Xamarin.Forms.GoogleMaps.CameraUpdateFactory.NewPositionZoom(GMap.CameraPosition.Target, zL), null);
+                GMap.AnimateCamera(Xamarin.Forms.GoogleMaps.CameraUpdateFactory.NewPositionZoom(GMap.CameraPosition.Target, currentZoomLevel), null);
             }
         }
 
@@ -202,7 +202,7 @@ namespace DrariRix.Pages.Maps
             }
         }
 
-        private void Tap_Tapped(object sender, EventArgs e)
+        private void PinImage_Tapped(object sender, EventArgs e)
         {
             Helpers.Helpers.ShowToast("Current location.", Palette.AltTheme, Color.White);
         }

@@ -26,7 +26,7 @@ namespace DrariRix.Pages.Maps
             SetLocationBtn.Clicked += SetLocationBtn_Clicked;
             Analytics.TrackEvent("Load Map to see child's pick/drop/company location.");
             var pinTapGesture = new Xamarin.Forms.TapGestureRecognizer();
-            pinTapGesture.Tapped += Tap_Tapped;
+            pinTapGesture.Tapped += PinImage_Tapped;
             PinImage.GestureRecognizers.Add(pinTapGesture);
             MapViewSwitch.ValueChanged += MapViewSwitch_ValueChanged;
             LoadMaps();
@@ -119,7 +119,7 @@ namespace DrariRix.Pages.Maps
             }
         }
 
-        private void Tap_Tapped(object sender, EventArgs e)
+        private void PinImage_Tapped(object sender, EventArgs e)
         {
             Helpers.Helpers.ShowToast("Current location.", AltTheme, Xamarin.Forms.Color.White, 2);
         }

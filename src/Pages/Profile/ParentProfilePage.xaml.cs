@@ -161,8 +161,8 @@ namespace DrariRix.Pages.Profile
                 Analytics.TrackEvent("Parent Profile Saving/Commiting Changes on Server.");
                 IsBusy = true;
                 UserDialogs.Instance.ShowLoading("Saving ... ");
-                var serv = new HttpServices();
-                serv.OnDataReceive += async (sender, response, message) =>
+                var service = new HttpServices();
+                service.OnDataReceive += async (sender, response, message) =>
                 {
                     try
                     {
@@ -207,7 +207,7 @@ namespace DrariRix.Pages.Profile
 
                 var user = JsonConvert.DeserializeObject<Models.SignUp>(IKVStorage.Load("user"));
                 var uri = $"{Constant.ServiceURL}parent_profile_update";
-                var paramss = new Dictionary<string, string>
+                var parameters = new Dictionary<string, string>
                     {
                         { "parent_id", _parent.ParentId },
                         { "name", Name.Text },
@@ -218,7 +218,7 @@ namespace DrariRix.Pages.Profile
                         { "lng", Location.Split(',').ElementAt(1) },
                         { "relation", user.Login }
                     };
-                await serv.GetData(uri, paramss, HttpMethod.Post);
+                await service.GetData(uri, parameters, HttpMethod.Post);
             }
             catch (Exception ex)
             {
@@ -371,11 +371,11 @@ namespace DrariRix.Pages.Profile
             var page = new NavigationPage(countryView);
             page.BarBackgroundColor = Palette.AltTheme;
             page.BarTextColor = Color.White;
-            countryView.Country_Selected += Country_Country_Selected;
+            countryView.Country_Selected += CountryView_CountrySelected;
             await Navigation.PushModalAsync(page);
         }
 
-        private void Country_Country_Selected(Country country)
+        private void CountryView_CountrySelected(Country country)
         {
             SelectedCountry = country;
             ShowSelectedCountry();
@@ -415,7 +415,7 @@ namespace DrariRix.Pages.Profile
         {
             IsLocationProvided();
 
-            #region Showing Selected Cuntry Information
+            #region Showing Selected Country Information
             ShowSelectedCountry();
             #endregion
 
@@ -436,7 +436,7 @@ namespace DrariRix.Pages.Profile
             #endregion
 
             #region Phone
-            var _mainPhone = string.IsNullOrEmpty(_parent.Phone) ? string.Empty : _parent.Phone.Remove(0, PhoneCC.Text.Length-1);
+            var mainPhone = string.IsNullOrEmpty(_parent.Phone) ? string.Empty : _parent.Phone.Remove(0, PhoneCC.Text.Length-1);
 
             if (string.IsNullOrEmpty(_parent.Phone) || string.IsNullOrWhiteSpace(_parent.Phone))
             {
@@ -445,7 +445,7 @@ namespace DrariRix.Pages.Profile
                 if (string.IsNullOrEmpty(Phone.Text))
                     Phone.Text = string.Empty;
             }
-            else if (!DataValidators.IsOnlyDigits(_parent.Phone) || _mainPhone.Length != SelectedCountry.PhoneFormat.Length)
+            else if (!DataValidators.IsOnlyDigits(_parent.Phone) || mainPhone.Length != SelectedCountry.PhoneFormat.Length)
             {
                 Phone.BackgroundColor = Color.Pink;
                 IsPhoneValid = false;
@@ -454,7 +454,7 @@ namespace DrariRix.Pages.Profile
             }
             else
             {
-                Phone.Text = _mainPhone;
+                Phone.Text = mainPhone;
                 Phone.BackgroundColor = Color.LightGreen;
                 IsPhoneValid = true;
             }

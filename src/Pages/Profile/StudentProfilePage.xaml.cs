@@ -171,18 +171,18 @@ namespace DrariRix.Pages.Profile
         void Edit_Clicked(object sender, EventArgs e)
         {
             Analytics.TrackEvent("Toggled Edit/Save Icon.");
-            ToolbarItem Button = sender as ToolbarItem;
+            ToolbarItem EditItem = sender as ToolbarItem;
 
             if (IsEditingModeOn)
             {
                 SaveProfile();
                 IsEditingModeOn = false;
-                Button.Text = "Edit";
+                EditItem.Text = "Edit";
             }
             else
             {
                 IsEditingModeOn = true;
-                Button.Text = "Save";
+                EditItem.Text = "Save";
             }
         }
 

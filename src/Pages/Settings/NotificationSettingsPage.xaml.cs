@@ -116,20 +116,20 @@ namespace DrariRix.Pages.Settings
 
         void Handle_Toggled(object sender, ToggledEventArgs e)
         {
-            Switch v = sender as Switch;
-            Analytics.TrackEvent($"Switch named {v.StyleId} Toggled with value {e.Value}");
-            SaveSettingsToServer(v.StyleId, e.Value ? "ON" : "OFF");
+            Switch toggledSwitch = sender as Switch;
+            Analytics.TrackEvent($"Switch named {toggledSwitch.StyleId} Toggled with value {e.Value}");
+            SaveSettingsToServer(toggledSwitch.StyleId, e.Value ? "ON" : "OFF");
         }
 
-        async void SaveSettingsToServer(string sfor, string svalue)
+        async void SaveSettingsToServer(string settingFor, string settingValue)
         {
             Analytics.TrackEvent("Saving/Commiting changes on the server.");
             try
             {
                 IsBusy = true;
                 UserDialogs.Instance.ShowLoading("Saving ...", MaskType.Black);
-                HttpServices hs = new HttpServices();
-                hs.OnDataReceive += async delegate (HttpServices sender, HttpResponseMessage response, string message)
+                HttpServices service = new HttpServices();
+                service.OnDataReceive += async delegate (HttpServices sender, HttpResponseMessage response, string message)
                 {
                     try
                     {
@@ -139,27 +139,27 @@ namespace DrariRix.Pages.Settings
                         }
                         else
                         {
-                            var res = await response.Content.ReadAsStringAsync();
-                            if(res == null)
+                            var content = await response.Content.ReadAsStringAsync();
+                            if(content == null)
                             {
                                 await DisplayAlert(AppResources.AlertHeadingText, "Unable to save settings due to unknown reason. Please try again later.", AppResources.OK);
                             }
                             else
                             {
-                                Response r = JsonConvert.DeserializeObject<Response>(res);
-                                if(r == null)
+                                Response responseData = JsonConvert.DeserializeObject<Response>(content);
+                                if(responseData == null)
                                 {
                                     await DisplayAlert(AppResources.AlertHeadingText, "Unable to save settings due to unknown reason. Please try again later.", AppResources.OK);
                                 }
                                 else 
                                 {
-                                    if(!r.Status.ToLower().Equals("success"))
+                                    if(!responseData.Status.ToLower().Equals("success"))
                                     {
                                         await DisplayAlert(AppResources.AlertHeadingText, "Unable to save settings due to unknown reason. Please try again later.", AppResources.OK);
                                     }
                                     else
                                     {
-                                        Services.IKVStorage.Save(sfor, svalue);
+                                        Services.IKVStorage.Save(settingFor, settingValue);
                                         Helpers.Helpers.ShowToast("Settings saved successfully.", Palette.AltTheme, Color.White, 3);
                                     }
                                 }
@@ -177,12 +177,12 @@ namespace DrariRix.Pages.Settings
                         UserDialogs.Instance.HideLoading();
                     }
                 };
-                await hs.GetData($"{Constant.ServiceURL}save_settings", new Dictionary<string, string>
+                await service.GetData($"{Constant.ServiceURL}save_settings", new Dictionary<string, string>
                 {
                     { "parent_id", profile.Parent.ParentId },
                     { "uuid", DependencyService.Get<IDevice>().GetIdentifier() },
-                    { "setting_for", sfor },
-                    { "setting_value", svalue},
+                    { "setting_for", settingFor },
+                    { "setting_value", settingValue},
                 }, HttpMethod.Post);
             }
             catch (Exception e)

@@ -53,15 +53,15 @@ namespace DrariRix.Pages.Settings
 			try
 			{
 				ShowData();
-				String privacy_content = IKVStorage.Load("privacy_content");
-				if (string.IsNullOrEmpty(privacy_content))
+				String privacyContent = IKVStorage.Load("privacy_content");
+				if (string.IsNullOrEmpty(privacyContent))
 				{
 					GetDisclaimerAndTCFromServer();
 				} 
 				else
 				{
-					Privacy priv = JsonConvert.DeserializeObject<Privacy>(privacy_content);
-					Privacies = priv.Privacies;
+					Privacy privacy = JsonConvert.DeserializeObject<Privacy>(privacyContent);
+					Privacies = privacy.Privacies;
 					ShowData();
 				}
 			} 
@@ -128,19 +128,19 @@ namespace DrariRix.Pages.Settings
 							await DisplayAlert(AppResources.AlertHeadingText, "Unable to get privacy and disclaimer due to unknown reason. Please try again later.", AppResources.OK);
 							return;
 						}
-						Privacy priv = JsonConvert.DeserializeObject<Privacy>(json);
-						if (priv == null)
+						Privacy privacy = JsonConvert.DeserializeObject<Privacy>(json);
+						if (privacy == null)
 						{
 							await DisplayAlert(AppResources.AlertHeadingText, "Unable to get privacy and disclaimer due to unknown reason. Please try again later.", AppResources.OK);
 							return;
 						}
-						if (priv.Status.ToLower().Equals("success") == false)
+						if (privacy.Status.ToLower().Equals("success") == false)
 						{
 							await DisplayAlert(AppResources.AlertHeadingText, "Unable to get privacy and disclaimer due to unknown reason. Please try again later.", AppResources.OK);
 							return;
 						}
 						IKVStorage.Save("privacy_content", json);
-						Privacies = priv.Privacies ?? new List<Models.About>();
+						Privacies = privacy.Privacies ?? new List<Models.About>();
 						ShowData();
 					}
 					catch (Exception ex)

@@ -109,15 +109,15 @@ namespace DrariRix.Pages.Transport
                     return;
                 }
 
-                var DataRecieved = await response.Content.ReadAsStringAsync();
+                var DataReceived = await response.Content.ReadAsStringAsync();
 
-                if (DataRecieved == null)
+                if (DataReceived == null)
                 {
                     await DisplayAlert(AppResources.AlertHeadingText, "Unable to get transport info data. Try again later.", AppResources.OK);
                     return;
                 }
 
-                TransportData = JsonConvert.DeserializeObject<Models.Transport>(DataRecieved);
+                TransportData = JsonConvert.DeserializeObject<Models.Transport>(DataReceived);
 
                 if (TransportData == null)
                 {
@@ -169,34 +169,34 @@ namespace DrariRix.Pages.Transport
 
         GroupedTransportModel Morning()
         {
-            GroupedTransportModel mTI = new GroupedTransportModel
+            GroupedTransportModel morningInfo = new GroupedTransportModel
             {
                 Heading = "Home to School",
                 Image = Helpers.Helpers.GetImageFromResource("Assets/to_school_way.png")
             };
 
-            mTI.Add(new ListViewItem { Id = 0, Icon = Helpers.Helpers.GetImageFromResource("Assets/stime-icon.png"), Key = "Schedule Pickup Time:", Value = Helpers.Helpers.GetFormattedTime(ActiveChild.ScheduledTime), Visibility = false });
-            mTI.Add(new ListViewItem { Id = 1, Icon = Helpers.Helpers.GetImageFromResource("Assets/track-icon.png"), Key = "Route #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningRouteNumber), Visibility = false });
-            mTI.Add(new ListViewItem { Id = 2, Icon = Helpers.Helpers.GetImageFromResource("Assets/bus-icon.png"), Key = "Bus #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningVehicleNumber), Visibility = false });
-            mTI.Add(new ListViewItem { Id = 3, Icon = Helpers.Helpers.GetImageFromResource("Assets/attendant-icon.png"), Key = "Attenant:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningAttendantName?.Split(' ')?.ElementAt(0)), Visibility = true });
-            mTI.Add(new ListViewItem { Id = 4, Icon = Helpers.Helpers.GetImageFromResource("Assets/driver-icon.png"), Key = "Driver:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningDriverName?.Split(' ')?.ElementAt(0)), Visibility = true });
+            morningInfo.Add(new ListViewItem { Id = 0, Icon = Helpers.Helpers.GetImageFromResource("Assets/stime-icon.png"), Key = "Schedule Pickup Time:", Value = Helpers.Helpers.GetFormattedTime(ActiveChild.ScheduledTime), Visibility = false });
+            morningInfo.Add(new ListViewItem { Id = 1, Icon = Helpers.Helpers.GetImageFromResource("Assets/track-icon.png"), Key = "Route #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningRouteNumber), Visibility = false });
+            morningInfo.Add(new ListViewItem { Id = 2, Icon = Helpers.Helpers.GetImageFromResource("Assets/bus-icon.png"), Key = "Bus #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningVehicleNumber), Visibility = false });
+            morningInfo.Add(new ListViewItem { Id = 3, Icon = Helpers.Helpers.GetImageFromResource("Assets/attendant-icon.png"), Key = "Attenant:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningAttendantName?.Split(' ')?.ElementAt(0)), Visibility = true });
+            morningInfo.Add(new ListViewItem { Id = 4, Icon = Helpers.Helpers.GetImageFromResource("Assets/driver-icon.png"), Key = "Driver:", Value = DataValidators.GetValidString(TransportData.TransportInfo.MorningDriverName?.Split(' ')?.ElementAt(0)), Visibility = true });
 
-            return mTI;
+            return morningInfo;
         }
         GroupedTransportModel Afternoon()
         {
-            GroupedTransportModel aTI = new GroupedTransportModel
+            GroupedTransportModel afternoonInfo = new GroupedTransportModel
             {
                 Heading = "School to Home",
                 Image = Helpers.Helpers.GetImageFromResource("Assets/to_home_way.png")
             };
 
-            aTI.Add(new ListViewItem { Id = 5, Icon = Helpers.Helpers.GetImageFromResource("Assets/track-icon.png"), Key = "Route #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonRouteNumber), Visibility = false });
-            aTI.Add(new ListViewItem { Id = 6, Icon = Helpers.Helpers.GetImageFromResource("Assets/bus-icon.png"), Key = "Bus #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonVehicleNumber), Visibility = false });
-            aTI.Add(new ListViewItem { Id = 7, Icon = Helpers.Helpers.GetImageFromResource("Assets/attendant-icon.png"), Key = "Attenant:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonAttendantName?.Split(' ')?.ElementAt(0)), Visibility = true });
-            aTI.Add(new ListViewItem { Id = 8, Icon = Helpers.Helpers.GetImageFromResource("Assets/driver-icon.png"), Key = "Driver:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonDriverName?.Split(' ')?.ElementAt(0)), Visibility = true });
+            afternoonInfo.Add(new ListViewItem { Id = 5, Icon = Helpers.Helpers.GetImageFromResource("Assets/track-icon.png"), Key = "Route #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonRouteNumber), Visibility = false });
+            afternoonInfo.Add(new ListViewItem { Id = 6, Icon = Helpers.Helpers.GetImageFromResource("Assets/bus-icon.png"), Key = "Bus #:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonVehicleNumber), Visibility = false });
+            afternoonInfo.Add(new ListViewItem { Id = 7, Icon = Helpers.Helpers.GetImageFromResource("Assets/attendant-icon.png"), Key = "Attenant:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonAttendantName?.Split(' ')?.ElementAt(0)), Visibility = true });
+            afternoonInfo.Add(new ListViewItem { Id = 8, Icon = Helpers.Helpers.GetImageFromResource("Assets/driver-icon.png"), Key = "Driver:", Value = DataValidators.GetValidString(TransportData.TransportInfo.AfternoonDriverName?.Split(' ')?.ElementAt(0)), Visibility = true });
 
-            return aTI;
+            return afternoonInfo;
         }
 
         void Handle_ItemTapped(object sender, ItemTappedEventArgs e)
