@@ -199,6 +199,7 @@ namespace DrariRix
             if (IsNoInternetViewPresented)
             {
                 IsAlreadyChecking = false;
+                MainPage.IsBusy = false;
                 return;
             }
             bool isNotConnected = !CrossConnectivity.Current.IsConnected;

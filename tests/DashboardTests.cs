@@ -47,6 +47,14 @@ namespace DrariRix.Tests
             NoCrashReport();
         }
 
+        //A child without the campus field, as the store had it: the dashboard reports what failed.
+        [Fact]
+        public async Task ChildWithMissingFieldIsReported()
+        {
+            await Start(Father, folder => Preferences.Set("profile", Preferences.Get("profile", "").Replace("\"iceec\"", "\"-\"")));
+            await Until(() => Microsoft.AppCenter.Crashes.Crashes.Errors.Any(e => e.Properties["method"] == "LoadChild()"));
+        }
+
         //The choice is stored, the other child's day and campus gates show, and the dashboard's map follows that child's bus.
         [Fact]
         public async Task SwitchingChildStoresItAndShowsThatChild()
@@ -107,10 +115,10 @@ namespace DrariRix.Tests
             Assert.Equal("Omar's Bus", Page.Title);
             Assert.StartsWith("Last Updated: ", await Ui(() => Map.Pins.Single().Address));
 
-            var rotation = await Ui(() => Map.Pins.Single().Rotation);
+            Assert.Equal(0, await Ui(() => Map.Pins.Single().Rotation)); //no heading from a first position
             await Post("bus_location", new Dictionary<string, string> { { "bus_id", "B1" }, { "latitude", "25.1990" }, { "longitude", "55.2738" } });
             await Until(() => Map.Pins.Single().Position.Equals(new Position(25.199, 55.2738)));
-            Assert.NotEqual(rotation, await Ui(() => Map.Pins.Single().Rotation));
+            Assert.NotEqual(0, await Ui(() => Map.Pins.Single().Rotation));
 
             await Mark("501", "s_drop", "2", "25.1973,55.2745");
             await Answer("already dropped");

@@ -60,6 +60,9 @@ namespace DrariRix.Tests
             System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
         }
 
+        //The server gone, as when it can't be reached.
+        protected void StopServer() => server.Kill(true);
+
         //The last one-time code that the server sent by SMS.
         protected string LastCode()
         {

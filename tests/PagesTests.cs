@@ -124,9 +124,11 @@ namespace DrariRix.Tests
             Assert.Equal("Not Marked", await Ui(() => Items("AttendanceHistoryView")[0].Value));
         }
 
+        //Also on a phone whose calendar is not the Gregorian one: the server's dates are Gregorian.
         [Fact]
         public async Task NoticeboardShowsSchoolNoticesOnCalendar()
         {
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("ar-SA");
             await Start(Parent);
             await Menu(4);
             await Until(() => Page is NoticeboardPage && View<SfCalendar>("CalendarView").DataSource?.Count == 3);
@@ -222,13 +224,15 @@ namespace DrariRix.Tests
 
             var photo = files.LoadBytesFromFile("bfleet.png").Length;
 
-            //Opened again, it shows what it stored before the server answers.
+            //Opened again, it shows what it stored before the server answers, then the answer: one circle on the map.
             var banner = await Ui(() =>
             {
                 OpenMenu(6);
                 return ((StreamImageSource)View<Image>("Banner").Source).Stream(default).Result;
             });
             Assert.Equal(photo, banner.Length);
+            await Until(() => Microsoft.AppCenter.Analytics.Analytics.Events.Count(e => e.Name == "Displaying About Us Data.") == 3);
+            Assert.Single(await Ui(() => View<Xamarin.Forms.GoogleMaps.Map>("Map").Circles.ToList()));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
@@ -128,6 +129,19 @@ namespace DrariRix.Tests
             NoCrashReport();
         }
 
+        //The server gone when the point is saved: the page says it is not saved.
+        [Fact]
+        public async Task NotificationPointNotSavedSaysSo()
+        {
+            await Start("971501234567", WithStoredPoint("101", "11"));
+            await Menu(8);
+            await Ui(() => { Screen.Pick("SettingsView", 1); Screen.Tap("SetNotificationLocationBtn"); });
+            StopServer();
+            await Ui(() => Screen.Tap("SetLocationBtn"));
+            await Answer("confirm", "Yes I confirm");
+            await Answer("Unable to save location");
+        }
+
         [Fact]
         public async Task PushTokenRegisteredAndNotificationAlerts()
         {
@@ -165,6 +179,8 @@ namespace DrariRix.Tests
             await Start("971501234567");
             await Ui(() => Plugin.Connectivity.CrossConnectivity.Current.RaiseConnectivityChanged(false));
             await Until(() => Page is NoInternetView);
+            await Ui(() => Plugin.Connectivity.CrossConnectivity.Current.RaiseConnectivityChanged(false));
+            Assert.False(await Ui(() => Phone.App.MainPage.IsBusy));
 
             await Ui(() => Screen.Tap("Retry"));
             await Until(() => Screen.Find<Label>("Status").Text == "Still no internet connection.");
@@ -175,6 +191,29 @@ namespace DrariRix.Tests
             await Ui(() => Plugin.Connectivity.CrossConnectivity.Current.RaiseConnectivityChanged(true));
             await Until(() => !(Page is NoInternetView));
             Assert.False(App.IsNoInternetViewPresented);
+        }
+
+        //Quit on the no-internet view ends the app (the host, as the phone starts it).
+        [Fact]
+        public async Task NoInternetViewQuitEndsApp()
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "DrariRix.Host.dll")}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["DRARIRIX_DATA"] = Path.Combine(Path.GetTempPath(), "draririx-tests", Guid.NewGuid().ToString());
+            using var host = System.Diagnostics.Process.Start(start);
+            try
+            {
+                foreach (var (shown, line) in new[] { ("[page] WelcomePage", "offline"), ("[page] NoInternetView", "back"), ("[alert]", "Quit") })
+                {
+                    while (!(await host.StandardOutput.ReadLineAsync()).StartsWith(shown)) { }
+                    host.StandardInput.WriteLine(line);
+                }
+                Assert.True(host.WaitForExit(10000));
+            }
+            finally
+            {
+                if (!host.HasExited)
+                    host.Kill();
+            }
         }
 
         [Fact]

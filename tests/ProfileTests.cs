@@ -138,10 +138,11 @@ namespace DrariRix.Tests
             NoCrashReport();
         }
 
-        //Outside edit mode an item gives the alert; in edit mode date of birth, blood group, religion and nationality are chosen and saved.
+        //Outside edit mode an item gives the alert; in edit mode date of birth, blood group, religion and nationality are chosen and saved (the date as the server writes it, also on a phone whose calendar is not the Gregorian one).
         [Fact]
         public async Task StudentProfileEditSaved()
         {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("ar-SA");
             await Start("971501234567");
             await Until(() => Page is DashboardPage && Screen.Find<Label>("StudentName").Text == "Omar Al Mansoori");
             await Tap("InfoBtn");

@@ -44,7 +44,7 @@ namespace DrariRix.Views
                     if (await DisplayAlert(AppResources.AlertHeadingText, AppResources.QuitAlertMessageText, AppResources.Quit, AppResources.No))
                     {
                         _cannotExit = false;
-                        OnBackButtonPressed();
+                        System.Diagnostics.Process.GetCurrentProcess().Kill();
                     }
                 });
             return _cannotExit;

@@ -28,6 +28,7 @@ namespace DrariRix.Pages.About
         private Company companyData;
         private int BannerIndex;
         private bool IsSliderRotationOn;
+        private bool IsSliderTimerRunning;
 
         private string Location, Address, CompanyName;
 
@@ -186,18 +187,22 @@ namespace DrariRix.Pages.About
             HeaderView.IsVisible = companyData.Gallery.Count == 0;
             BannerView.IsVisible = companyData.Gallery.Count > 0;
 
-            Device.StartTimer(TimeSpan.FromSeconds(10), () =>
+            if (!IsSliderTimerRunning)
             {
-                if (BannerIndex == companyData.Gallery.Count - 1)
-                    BannerIndex = 0;
-                else
-                    BannerIndex++;
+                IsSliderTimerRunning = true;
+                Device.StartTimer(TimeSpan.FromSeconds(10), () =>
+                {
+                    if (BannerIndex == companyData.Gallery.Count - 1)
+                        BannerIndex = 0;
+                    else
+                        BannerIndex++;
 
-                BannerView.Opacity = 0.6;
-                Banner.Source = ImageSource.FromStream(() => new System.IO.MemoryStream(DependencyService.Get<IFileManager>().LoadBytesFromFile("b" + GalleryImages.ElementAt(BannerIndex).Picture)));
-                BannerView.Opacity = 1;
-                return IsSliderRotationOn;
-            });
+                    BannerView.Opacity = 0.6;
+                    Banner.Source = ImageSource.FromStream(() => new System.IO.MemoryStream(DependencyService.Get<IFileManager>().LoadBytesFromFile("b" + GalleryImages.ElementAt(BannerIndex).Picture)));
+                    BannerView.Opacity = 1;
+                    return IsSliderTimerRunning = IsSliderRotationOn;
+                });
+            }
 
 
             if (companyData.About.Count > 0)
@@ -334,6 +339,7 @@ namespace DrariRix.Pages.About
                 Radius = Distance.FromMeters(20)
             };
 
+            Map.Circles.Clear();
             Map.Circles.Add(circle);
 
             var pin = new Pin()

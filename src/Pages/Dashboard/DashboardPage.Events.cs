@@ -356,7 +356,7 @@ namespace DrariRix.Pages.Dashboard
 
             if (button.StyleId.Equals("HDL"))
             {
-                Analytics.TrackEvent("Clicked School Dropped Location Button");
+                Analytics.TrackEvent("Clicked Home Dropped Location Button");
 
                 if (!Helpers.Helpers.IsLocationAvailable(ActiveChild.HomeDropLocation))
                 {

@@ -1,4 +1,5 @@
 using Microsoft.AppCenter.Analytics;
+using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using DrariRix.Helpers;
 using DrariRix.Models;
@@ -49,8 +50,9 @@ namespace DrariRix.Pages.Dashboard
                 SetCampusAttendance();
                 await InformationView.FadeTo(1, 150, Easing.Linear);
             }
-            catch {
-
+            catch (Exception e)
+            {
+                Crashes.TrackError(e, Helpers.Helpers.GetCrashInfoDictionary("LoadChild()", "Loading Selected Child Info got failed.", e.Message, nameof(DashboardPage)));
             }
         }
     }

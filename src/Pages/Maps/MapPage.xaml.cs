@@ -33,6 +33,7 @@ namespace DrariRix.Pages.Maps
 		bool IsKeepRunning;
 		bool IsLiveTracking;
 		int RetryCount;
+		HttpServices TrackingService;
 
 		double PreviousLatitude;
 		double PreviousLongitude;
@@ -144,7 +145,7 @@ namespace DrariRix.Pages.Maps
 			try
 			{
 				IsBusy = true;
-				var trackingDataService = new HttpServices();
+				var trackingDataService = TrackingService = new HttpServices();
 				trackingDataService.OnDataReceive += TrackingDataService_OnDataReceive;
 				await trackingDataService.GetData(
 					$"{Constant.ServiceURL}fleetview_v1",
@@ -164,6 +165,7 @@ namespace DrariRix.Pages.Maps
         }
 		async void TrackingDataService_OnDataReceive(HttpServices sender, HttpResponseMessage response, string message)
 		{
+			if (sender != TrackingService) return;
 			try
 			{
 				if (response != null && response.IsSuccessStatusCode)
@@ -174,7 +176,6 @@ namespace DrariRix.Pages.Maps
 						TrackBus busData = JsonConvert.DeserializeObject<TrackBus>(responseStr);
 						if (busData != null)
 						{
-							RetryCount = 0;
 							if (busData.StudentStatus.Equals("2") || busData.StudentStatus.Equals("3") || busData.StudentStatus.Equals("5") || busData.FleetInfo.Count == 0)
 							{
 								IsKeepRunning = false;
@@ -205,6 +206,7 @@ namespace DrariRix.Pages.Maps
 								await Map.FadeTo(1, 100);
 							}
 							ShowMap(busData);
+							RetryCount = 0;
 						}
 						else
 						{
@@ -224,6 +226,7 @@ namespace DrariRix.Pages.Maps
 			catch (Exception exception)
 			{
 				Crashes.TrackError(exception, Helpers.Helpers.GetCrashInfoDictionary("TrackingDataService_OnDataReceive()", "Loading Bus Tracking data got failed on on Service Response.", exception.Message, "MapPage"));
+				RetryCount++;
 			}
 			finally
 			{
@@ -245,6 +248,7 @@ namespace DrariRix.Pages.Maps
 		{
 			Device.StartTimer(TimeSpan.FromSeconds(3), () =>
 			{
+				if (TrackingService == null) return false;
 				if (CrossConnectivity.Current.IsConnected)
 				{
 					RetryCount = 0;
@@ -276,7 +280,7 @@ namespace DrariRix.Pages.Maps
 
 			var bearing = (float)Helpers.Helpers.GetHeadingBetweenTwoGeoPoints(PreviousLatitude, PreviousLongitude, Latitude, Longitude);
 
-			if (Math.Abs(BusPin.Rotation - bearing) > float.Epsilon && Math.Abs(bearing) > float.Epsilon)
+			if (Math.Abs(BusPin.Rotation - bearing) > float.Epsilon && Math.Abs(bearing) > float.Epsilon && (PreviousLatitude != 0 || PreviousLongitude != 0))
 			{
 				BusPin.Rotation = bearing;
 			}
@@ -331,6 +335,7 @@ namespace DrariRix.Pages.Maps
 		{
 			Analytics.TrackEvent("Map Page Unloaded");
 			IsKeepRunning = false;
+			TrackingService = null;
 			base.OnDisappearing();
 		}
 		void Handle_ValueChanged(object sender, SegmentedControl.FormsPlugin.Abstractions.ValueChangedEventArgs e)

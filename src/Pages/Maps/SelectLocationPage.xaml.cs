@@ -292,7 +292,7 @@ namespace DrariRix.Pages.Maps
                     if (response.IsSuccessStatusCode)
                     {
                         var content = await response.Content.ReadAsStringAsync();
-                        if (content != null)
+                        if (content != null && JsonConvert.DeserializeObject<Response>(content).Status.ToLower().Equals("success"))
                         {
                             App.UserLocation = JsonConvert.DeserializeObject<UserLocation>(content);
                             if (App.UserLocation == null)
@@ -302,9 +302,11 @@ namespace DrariRix.Pages.Maps
                             IKVStorage.Save("user_notify_location", content);
                             await DisplayAlert("Alert", "Location saved successfully", "OK");
                             App.IsUserLocationUpdated = !string.IsNullOrEmpty(App.UserLocation.Details.Status);
+                            return;
                         }
                     }
                 }
+                await DisplayAlert("Alert", "Unable to save location. Please try again later.", "OK");
             }
             catch (Exception ex)
             {

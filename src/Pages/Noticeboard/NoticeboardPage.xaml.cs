@@ -163,8 +163,8 @@ namespace DrariRix.Pages.Noticeboard
                 {
                     CalendarInlineEvent calendarEvent = new CalendarInlineEvent
                     {
-                        StartTime = DateTime.ParseExact(notice.StartDate, "yyyy-MM-dd", System.Globalization.CultureInfo.CurrentCulture),
-                        EndTime = DateTime.ParseExact(notice.EndDate, "yyyy-MM-dd", System.Globalization.CultureInfo.CurrentCulture),
+                        StartTime = DateTime.ParseExact(notice.StartDate, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                        EndTime = DateTime.ParseExact(notice.EndDate, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                         Subject = notice.Title,
                         IsAllDay = true,
                         Color = notice.Type.ToLower() == "holidays" ? Color.Green : Palette.AltTheme

@@ -39,7 +39,7 @@ namespace DrariRix.Pages.Profile
             {
                 DatePopup.FadeTo(0, 300, Easing.Linear);
                 DatePopup.IsVisible = false;
-                child.Dob = DobPicker.Date.ToString("yyyy-MM-dd");
+                child.Dob = DobPicker.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 LoadProfile();
             };
 
