@@ -88,9 +88,11 @@ namespace DrariRix.Helpers
             return string.Empty;
         }
 
-        //Method to find heading between two geo points
+        //Method to find heading between two geo points; none (0) from a point not known yet (zeros)
         public static double GetHeadingBetweenTwoGeoPoints(double fromLatitude, double fromLongitude, double toLatitude, double toLongitude)
         {
+            if (fromLatitude == 0 && fromLongitude == 0)
+                return 0;
             var fromLatitudeInRadians = DegreesToRadians(fromLatitude);
             var fromLongitudeInRadians = DegreesToRadians(fromLongitude);
             var toLatitudeInRadians = DegreesToRadians(toLatitude);

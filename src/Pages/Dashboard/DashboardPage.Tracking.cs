@@ -218,7 +218,7 @@ namespace DrariRix.Pages.Dashboard
             });
 
             float Heading = (float)Helpers.Helpers.GetHeadingBetweenTwoGeoPoints(PreviousLatitude, PreviousLongitude, Latitude, Longitude);
-            if (Math.Abs(BusPin.Rotation - Heading) > float.Epsilon && Math.Abs(Heading) > float.Epsilon && (PreviousLatitude != 0 || PreviousLongitude != 0))
+            if (Math.Abs(BusPin.Rotation - Heading) > float.Epsilon && Math.Abs(Heading) > float.Epsilon)
                 BusPin.Rotation = Heading;
             
             BusPin.Position = new Position(Latitude, Longitude);

@@ -280,7 +280,7 @@ namespace DrariRix.Pages.Maps
 
 			var bearing = (float)Helpers.Helpers.GetHeadingBetweenTwoGeoPoints(PreviousLatitude, PreviousLongitude, Latitude, Longitude);
 
-			if (Math.Abs(BusPin.Rotation - bearing) > float.Epsilon && Math.Abs(bearing) > float.Epsilon && (PreviousLatitude != 0 || PreviousLongitude != 0))
+			if (Math.Abs(BusPin.Rotation - bearing) > float.Epsilon && Math.Abs(bearing) > float.Epsilon)
 			{
 				BusPin.Rotation = bearing;
 			}

@@ -292,13 +292,9 @@ namespace DrariRix.Pages.Maps
                     if (response.IsSuccessStatusCode)
                     {
                         var content = await response.Content.ReadAsStringAsync();
-                        if (content != null && JsonConvert.DeserializeObject<Response>(content).Status.ToLower().Equals("success"))
+                        if (content != null && JsonConvert.DeserializeObject<UserLocation>(content) is UserLocation userLocation && userLocation.Status.ToLower().Equals("success"))
                         {
-                            App.UserLocation = JsonConvert.DeserializeObject<UserLocation>(content);
-                            if (App.UserLocation == null)
-                            {
-                                return;
-                            }
+                            App.UserLocation = userLocation;
                             IKVStorage.Save("user_notify_location", content);
                             await DisplayAlert("Alert", "Location saved successfully", "OK");
                             App.IsUserLocationUpdated = !string.IsNullOrEmpty(App.UserLocation.Details.Status);
